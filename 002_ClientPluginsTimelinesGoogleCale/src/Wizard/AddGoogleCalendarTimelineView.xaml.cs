@@ -1,0 +1,25 @@
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Main.Controls.Buttons;
+using Finkit.ManicTime.Client.Main.Controls.Wizards;
+using Finkit.ManicTime.Client.Main.Tools.Extensions;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Flows;
+using Google.Apis.Util.Store;
+using Google.Apis.Calendar.v3;
+using Google.Apis.Services;
+using Google.Apis.Calendar.v3.Data;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    public partial class AddGoogleCalendarTimelineView : ViewControl
+    {
+        /// <summary>
+        /// InitializeComponent must run first so AuthorizeBtn and the rest of the XAML tree exist
+        /// before any code uses them.
+        /// </summary>
+        public AddGoogleCalendarTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}

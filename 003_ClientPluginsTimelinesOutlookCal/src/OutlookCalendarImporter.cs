@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Win32.COM;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+/// <summary>
+/// Reads appointments and calendar folders from Outlook through late-bound COM calls, and releases
+/// each COM object it obtains once it is done with it.
+/// </summary>
+public static class OutlookCalendarImporter
+{
+	private const int OlFolderCalendar = 9;
+
+	/// <summary>
+	/// Late-bound call by member name, so no Outlook interop assembly is referenced at compile
+	/// time.
+	/// </summary>
+	private static object InvokeOutlookPropertyOrMethod(object comObj, string name, System.Reflection.BindingFlags flags, params object[] parameters)
+	{
+		return comObj.GetType().InvokeMember(name, flags, null, comObj, parameters);
+	}
+
+	/// <summary>
+	/// Attaches to a running Outlook if possible and starts one otherwise. Returns one activity per
+	/// appointment that passes the range test, across all given calendars in order.
+	/// </summary>
+	public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
+	{
+		object outlookApp = null;
+		try
+		{
+			try
+			{
+				try
+				{
+					outlookApp = MarshalEx.GetActiveObject("Outlook.Application");
+				}
+				catch (FileNotFoundException fileNotFoundException)
+				{
+					// Only this specific lookup failure is retried, once. Any other
+					// FileNotFoundException propagates to the caller.
+					if (!fileNotFoundException.Message.Contains("Cannot locate COM object with class ID"))
+					{
+						throw;
+					}
+					ApplicationLog.WriteError(fileNotFoundException);
+					// If this retry throws a COMException, the outer handler below still catches
+					// it and falls back to creating a new instance.
+					outlookApp = MarshalEx.GetActiveObject("Outlook.Application");
+				}
+			}
+			catch (COMException ex)
+			{
+				ApplicationLog.WriteError(ex);
+				// No running instance could be reached, so a new Outlook process is started
+				// instead.
+				outlookApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+			}
+			object session = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
+			List<Activity> list = new List<Activity>();
+			OutlookGroups outlookGroups = new OutlookGroups();
+			object mapiNamespace = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+			// Failing to read the category list is not fatal. With no category groups, GetGroup
+			// returns the calendar's default group for every appointment.
+			try
+			{
+				System.Collections.IEnumerable outlookCategories = (System.Collections.IEnumerable)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(mapiNamespace, "Categories", System.Reflection.BindingFlags.GetProperty);
+				System.Collections.IEnumerator enumerator = outlookCategories.GetEnumerator();
+				try
+				{
+					while (enumerator.MoveNext())
+					{
+						object current = enumerator.Current;
+						Group group = getNewGroup();
+						group.DisplayName = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(current, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
+						group.DisplayKey = group.DisplayName;
+						// A category color outside 0 to 25 throws ArgumentOutOfRangeException.
+						// That is not a COMException, so it is not caught below and aborts the
+						// whole import.
+						group.Color = OutlookGroups.MapOutlookColorToColor((int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(current, "Color", System.Reflection.BindingFlags.GetProperty));
+						group.SourceId = group.DisplayName;
+						outlookGroups.Add(group);
+					}
+				}
+				finally
+				{
+					if (enumerator is IDisposable disposable)
+					{
+						disposable.Dispose();
+					}
+				}
+				Marshal.ReleaseComObject(outlookCategories);
+			}
+			catch (COMException)
+			{
+			}
+			string arg = "[Start] > '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] < '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
+			using (List<OutlookCalendar>.Enumerator enumerator2 = outlookCalendars.GetEnumerator())
+			{
+				while (enumerator2.MoveNext())
+				{
+					OutlookCalendar account = enumerator2.Current;
+					object calendarFolder;
+					// A calendar without an id means the user's default calendar folder, and its
+					// group then gets a null SourceId.
+					if (account.OutlookCalendarId == null)
+					{
+						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(mapiNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, new object[] { OlFolderCalendar });
+					}
+					else
+					{
+						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { account.OutlookCalendarId });
+					}
+					object items = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(calendarFolder, "Items", System.Reflection.BindingFlags.InvokeMethod, null);
+					Group calendarGroup = getNewGroup();
+					calendarGroup.DisplayName = account.Name;
+					calendarGroup.DisplayKey = calendarGroup.DisplayName;
+					calendarGroup.SourceId = account.OutlookCalendarId;
+					calendarGroup.Color = account.Color;
+					// Each calendar's own group becomes the fallback for appointments whose
+					// category has no matching group. It replaces the previous calendar's
+					// fallback.
+					outlookGroups.SetDefaultGroup(calendarGroup);
+					// Outlook expands recurring appointments only when the collection is sorted by
+					// [Start] before IncludeRecurrences is set, so these two calls must stay in
+					// this order and come before Restrict.
+					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
+					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, new object[] { true });
+					object restrictedItems = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { arg });
+					// Find/FindNext walks the restricted collection. With recurrences included,
+					// the collection's count is not usable for indexing.
+					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, null);
+					// Subject groups are created per calendar, so the same subject in two
+					// calendars produces two separate groups.
+					Dictionary<string, Group> categoryMappings = new Dictionary<string, Group>();
+					while (appointment != null)
+					{
+						DateTime start = (DateTime)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Start", System.Reflection.BindingFlags.GetProperty, null);
+						DateTime end = (DateTime)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "End", System.Reflection.BindingFlags.GetProperty, null);
+						bool isAllDayEvent = (bool)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null);
+						// Timed appointments must overlap the requested range and have a positive
+						// length. All-day events are checked by their day start against the
+						// shifted start of the range instead.
+						if ((!isAllDayEvent && start <= to && end >= from && start < end)
+							|| (isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
+						{
+							string subject = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Subject", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string location = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Location", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string entryId = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "EntryID", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string text = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							Activity activity = getNewActivity();
+							activity.SourceId = entryId;
+							activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : (", " + location));
+							string categories = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Categories", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							if (useCategories)
+							{
+								activity.Group = outlookGroups.GetGroup(categories);
+							}
+							else
+							{
+								string groupName = subject;
+								// Subjects are grouped case-insensitively. The casing seen first
+								// becomes the group's display name and source id.
+								if (!categoryMappings.ContainsKey(groupName.ToLower()))
+								{
+									Group subjectGroup = getNewGroup();
+									subjectGroup.DisplayName = groupName;
+									subjectGroup.DisplayKey = subjectGroup.DisplayName;
+									subjectGroup.Color = RandomColorGenerator.GetRandomColor(groupName);
+									subjectGroup.SourceId = groupName;
+									categoryMappings.Add(groupName.ToLower(), subjectGroup);
+								}
+								activity.Group = categoryMappings[groupName.ToLower()];
+							}
+							string pluginDescription;
+							// With both parts present the text reads "Location: Room 1", a
+							// newline, then the body. With only a body, the body alone is used.
+							// With neither, it is empty.
+							if (!string.IsNullOrEmpty(location) || !string.IsNullOrEmpty(text))
+							{
+								if (!string.IsNullOrEmpty(location))
+								{
+									pluginDescription = !string.IsNullOrEmpty(text) ? "Location: " + location + Environment.NewLine + text : "Location: " + location;
+								}
+								else
+								{
+									pluginDescription = text;
+								}
+							}
+							else
+							{
+								pluginDescription = "";
+							}
+							activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, pluginDescription);
+							activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, pluginDescription);
+							if (isAllDayEvent)
+							{
+								// An all-day event covers the whole requested range and is stored
+								// as inactive.
+								activity.StartTime = from;
+								activity.EndTime = to;
+								activity.IsActive = false;
+							}
+							else
+							{
+								// Timed appointments are clipped to the requested range. An
+								// appointment from 8:00 to 10:00 in a range of 9:00 to 17:00
+								// becomes 9:00 to 10:00.
+								activity.StartTime = ((from > start) ? from : start);
+								activity.EndTime = ((to < end) ? to : end);
+							}
+							list.Add(activity);
+						}
+						// Each appointment is released before fetching the next one, so at most
+						// one item is held at a time however long the calendar is.
+						Marshal.ReleaseComObject(appointment);
+						appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "FindNext", System.Reflection.BindingFlags.InvokeMethod, null);
+					}
+					Marshal.ReleaseComObject(items);
+					Marshal.ReleaseComObject(calendarFolder);
+				}
+			}
+			Marshal.ReleaseComObject(mapiNamespace);
+			Marshal.ReleaseComObject(session);
+			return list.ToArray();
+		}
+		finally
+		{
+			if (outlookApp != null)
+			{
+				Marshal.ReleaseComObject(outlookApp);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Unlike GetEvents, this always goes through Activator.CreateInstance and does not try to
+	/// attach to a running instance first.
+	/// </summary>
+	public static List<OutlookCalendarFolder> GetAllCalendarFolders()
+	{
+		object outlookApp = null;
+		try
+		{
+			Type typeFromProgID = Type.GetTypeFromProgID("Outlook.Application");
+			if (typeFromProgID == null)
+			{
+				throw new InvalidOperationException("Type from progID 'Outlook.Application' returned null");
+			}
+			outlookApp = Activator.CreateInstance(typeFromProgID);
+			object session = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
+			object folders = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "Folders", System.Reflection.BindingFlags.GetProperty);
+			List<OutlookCalendarFolder> outlookCalendars = new List<OutlookCalendarFolder>();
+			OutlookCalendarImporter.GetAllFolders(outlookCalendars, "", folders, 0);
+			Marshal.ReleaseComObject(session);
+			Marshal.ReleaseComObject(folders);
+			return outlookCalendars;
+		}
+		finally
+		{
+			if (outlookApp != null)
+			{
+				Marshal.ReleaseComObject(outlookApp);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Collects calendar folders depth-first, naming each by its dotted path from the top, for
+	/// example "Mailbox.Calendar.Team".
+	/// </summary>
+	private static void GetAllFolders(List<OutlookCalendarFolder> outlookCalendars, string previousNamespace, object folders, int fromDepth)
+	{
+		object folder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folders, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+		while (folder != null)
+		{
+			try
+			{
+				int itemType = (int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "DefaultItemType", System.Reflection.BindingFlags.GetProperty);
+				object name = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "Name", System.Reflection.BindingFlags.GetProperty);
+				// A DefaultItemType of 1 is Outlook's appointment item type, which marks a
+				// calendar folder.
+				if (itemType == 1)
+				{
+					object entryId = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "EntryID", System.Reflection.BindingFlags.GetProperty);
+					outlookCalendars.Add(new OutlookCalendarFolder
+					{
+						Name = (string.IsNullOrEmpty(previousNamespace) ? name.ToString() : (previousNamespace + "." + name)),
+						Id = entryId.ToString()
+					});
+				}
+				object subFolders = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "Folders", System.Reflection.BindingFlags.GetProperty);
+				// Calendar folders are always searched for sub-calendars. Other folders are
+				// descended into only at depths 0 and 1, which covers the stores and their
+				// top-level folders without walking every mail folder.
+				if (itemType == 1 || fromDepth <= 1)
+				{
+					OutlookCalendarImporter.GetAllFolders(outlookCalendars, string.IsNullOrEmpty(previousNamespace) ? name.ToString() : (previousNamespace + "." + name), subFolders, fromDepth + 1);
+				}
+				Marshal.ReleaseComObject(subFolders);
+			}
+			catch (Exception exception)
+			{
+				ApplicationLog.WriteError(exception);
+			}
+			finally
+			{
+				Marshal.ReleaseComObject(folder);
+				// Advancing in finally keeps the loop moving after a failed folder. Otherwise the
+				// same folder would be retried forever.
+				folder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folders, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
+			}
+		}
+	}
+}
