@@ -21,7 +21,7 @@ public class FileExplorerRetriever : DocumentRetreiverBase
             StringComparison.OrdinalIgnoreCase);
     }
 
-    internal DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
     {
         string fileName = default !;
         dynamic? shell = null;

@@ -19,7 +19,7 @@ namespace Plugins.Visio
 
         protected override bool CheckForProcess(ApplicationInfo application) => string.Equals(application.ProcessName, StringTable.GetString(13317), StringComparison.OrdinalIgnoreCase);
 
-        DocumentInfo GetDocumentInfo()
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
         {
             object visioApp = null;
             try

@@ -1,0 +1,10 @@
+using System.IO;
+
+/// <summary>
+/// The step StringTable and ResourceArrays run their hidden resource stream through; it hands the
+/// stream on unchanged.
+/// </summary>
+internal static class v
+{
+    public static Stream ep(Stream stream) => stream;
+}
