@@ -11,7 +11,6 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     using Finkit.ManicTime.Plugins.Timelines;
     using Finkit.ManicTime.Shared.AppSettings;
     using Finkit.ManicTime.Shared.DayStartShifting;
-    using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
     /// <summary>
     /// Supplies calendar meetings as activities for a date range, one day at a time, newest day

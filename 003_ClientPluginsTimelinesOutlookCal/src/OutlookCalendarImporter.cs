@@ -105,7 +105,7 @@ public static class OutlookCalendarImporter
 			catch (COMException)
 			{
 			}
-			string arg = "[Start] > '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] < '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
+			string arg = "[Start] <= '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] >= '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
 			using (List<OutlookCalendar>.Enumerator enumerator2 = outlookCalendars.GetEnumerator())
 			{
 				while (enumerator2.MoveNext())

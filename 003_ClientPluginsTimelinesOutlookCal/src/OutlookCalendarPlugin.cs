@@ -1,15 +1,21 @@
+using System;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
-using Finkit.ManicTime.Shared.Processes.Cleaners;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
     /// <summary>
-    /// Marks this class for discovery as a plugin; registrations come from the configurator below.
+    /// Marks this class for discovery as a plugin; its constructor registers the timeline type and
+    /// the services that the configurator below provides.
     /// </summary>
     [Plugin]
     public class OutlookCalendarPlugin
@@ -22,6 +28,34 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public const string SourceTypeName = "ManicTime/OutlookCalendar";
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+        public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, OutlookCalendarDayViewLoader loader,
+            Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName,
+                    () => translator.GetTranslation(DisplayNameTranslationKey))
+                .WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () =>
+                new OutlookCalendarTimeline(timelineType, SourceTypeName, "OutlookCalendar",
+                    x => x.TimelineType.GetDefaultDisplayName()));
+
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName,
+                    () => translator.GetTranslation(DisplayNameTranslationKey), true)
+                .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        }
     }
 
 
@@ -38,6 +72,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
             // ActivityFetcher.
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+
+            // Wizard page, transient so each opening starts fresh.
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

@@ -39,7 +39,7 @@ var services = new ServiceCollection()
     .AddSingleton<ITimelineTypeRegistry>(registry).AddSingleton<ISourceTypeRegistry>(registry)
     .AddSingleton<ITimelineFactory>(registry).AddSingleton<ITimelineEntityFactory>(registry)
     .AddSingleton<TimelinesMessageClient>().AddSingleton<IPE, PlainPE>();
-foreach (var type in pluginAssembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+foreach (var type in LoadableTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
 {
     var configurator = type.GetConstructor([typeof(PluginContext)]) != null
         ? Activator.CreateInstance(type, pluginContext) : Activator.CreateInstance(type);
@@ -49,7 +49,7 @@ var makeFunc = typeof(HostFuncs).GetMethod(nameof(HostFuncs.Make));
 foreach (var serviceType in services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition).Distinct().ToList())
     services.AddSingleton(typeof(Func<>).MakeGenericType(serviceType), sp => makeFunc.MakeGenericMethod(serviceType).Invoke(null, [sp]));
 var provider = services.BuildServiceProvider();
-foreach (var type in pluginAssembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+foreach (var type in LoadableTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
 {
     try { ActivatorUtilities.CreateInstance(provider, type); }
     catch (Exception e) { PrintError(type.Name, e); }
@@ -139,6 +139,13 @@ string TakeOption(string name)
     var value = arguments[index + 1];
     arguments.RemoveRange(index, 2);
     return value;
+}
+
+// WPF types (the wizard views) cannot load here; the rest can.
+Type[] LoadableTypes()
+{
+    try { return pluginAssembly.GetTypes(); }
+    catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
 }
 
 static int Day(string date) => (int)(DateTime.Parse(date, CultureInfo.InvariantCulture).Ticks / TimeSpan.TicksPerDay);

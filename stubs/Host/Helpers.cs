@@ -87,7 +87,7 @@ namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog
     {
-        public static void WriteError(Exception exception) => Console.Error.WriteLine("error: " + exception);
+        public static void WriteError(Exception exception) => Console.Error.WriteLine($"log: {exception.GetType().Name}: {exception.Message}");
 
         public static void WriteInfo(string format, params object[] args) => Console.Error.WriteLine("info: " + string.Format(format, args));
     }

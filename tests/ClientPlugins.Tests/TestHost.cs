@@ -36,14 +36,21 @@ internal sealed class TestHost
             .AddSingleton<ITimelineTypeRegistry>(Registry).AddSingleton<ISourceTypeRegistry>(Registry)
             .AddSingleton<ITimelineFactory>(Registry).AddSingleton<ITimelineEntityFactory>(Registry)
             .AddSingleton<TimelinesMessageClient>().AddSingleton<IPE, PlainPE>();
-        foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t)))
+        var types = LoadableTypes(assembly);
+        foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t)))
             ((IServiceConfigurator)(type.GetConstructor([typeof(PluginContext)]) != null ? Activator.CreateInstance(type, context) : Activator.CreateInstance(type))).ConfigureServices(services);
         var makeFunc = typeof(TestHost).GetMethod(nameof(MakeFunc), BindingFlags.NonPublic | BindingFlags.Static);
         foreach (var serviceType in services.Select(d => d.ServiceType).Distinct().ToList())
             services.AddSingleton(typeof(Func<>).MakeGenericType(serviceType), sp => makeFunc.MakeGenericMethod(serviceType).Invoke(null, [sp]));
         Provider = services.BuildServiceProvider();
-        foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+        foreach (var type in types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             Plugins.Add(ActivatorUtilities.CreateInstance(Provider, type));
+    }
+
+    private static Type[] LoadableTypes(Assembly assembly)
+    {
+        try { return assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
     }
 
     private static Func<T> MakeFunc<T>(IServiceProvider provider) => () => provider.GetRequiredService<T>();

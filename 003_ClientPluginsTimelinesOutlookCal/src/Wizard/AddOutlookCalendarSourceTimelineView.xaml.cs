@@ -1,8 +1,4 @@
-using Finkit.ManicTime.Client.Infrastructure.MessageBoxes;
-using Finkit.ManicTime.Client.Infrastructure.ViewTransients;
-using Finkit.ManicTime.Client.Main.Infrastructure;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Wizards;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -12,7 +8,6 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using Entity = ManicTime.Entity;
 
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard

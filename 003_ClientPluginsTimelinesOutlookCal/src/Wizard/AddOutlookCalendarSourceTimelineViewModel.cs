@@ -233,8 +233,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create("OutlookCalendarTimeline", "OutlookCalendarTimeline");
-                    timeline.SourceTypeName = "OutlookCalendarTimeline";
+                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {
