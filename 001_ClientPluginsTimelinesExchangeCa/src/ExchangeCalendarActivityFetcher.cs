@@ -8,9 +8,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using ManicTime.Office365Calendar;
 using System.Linq;
 using Finkit.ManicTime.Shared.Helpers;
@@ -42,23 +40,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// Runs lazily: nothing is fetched until the caller starts enumerating, and the fetch runs
-        /// again on each new enumeration.
+        /// again on each new enumeration. Days are read one at a time, newest first, from
+        /// endDate - 1 down to startDate.
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {		
-            // Passed as a factory so a group is created only when the service calls it, tied to
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+
+            // Passed as a factory so a group is created only when the importer calls it, tied to
             // this timeline.
             var defaultGroup = new Func<Group>(() => timelineEntityFactory.Create<Group>(timeline));
 
             var defaultActivity = new Func<Activity>(() => timelineEntityFactory.Create<Activity>(timeline));
 
-            // OrderByDescending buffers the whole result before the first activity is yielded, so
-            // the newest end time comes first. Ties keep the service's order because the sort is
-            // stable.
-            IEnumerable<Activity> activities = office365CalendarService.GetEventDataByDate(startDate, endDate, query, globalAppSettings.FirstDayOfWeek, timeline.Id.ToString(), defaultActivity, defaultGroup, defaultNodeBehavior).OrderByDescending(a => a.EndTime);
+            var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-            foreach (var activity in activities)
-                yield return activity;
+            // The timeline's own token goes into the shared credentials first.
+            if (exchangeCalendarTimeline.AccessToken != null)
+                credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+
+            for (var date = endDate - 1; date >= startDate; date--)
+            {
+                // OrderByDescending buffers the day before its first activity is yielded, so the
+                // newest end time comes first. Ties keep the importer's order because the sort is
+                // stable.
+                IEnumerable<Activity> activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, defaultGroup, defaultActivity,
+                    date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), office365CalendarService, iPE.Decrypt, dayStartShift).OrderByDescending(a => a.EndTime);
+
+                foreach (var activity in activities)
+                    yield return activity;
+            }
         }
     }
 }

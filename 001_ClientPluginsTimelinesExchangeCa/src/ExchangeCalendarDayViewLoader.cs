@@ -7,9 +7,10 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime.Office365Calendar;
 using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -50,50 +51,50 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ThreadHelper.QueueUserWorkItem(
                 () =>
                 {
-                    // Every exception, including one from the fetch, goes to the callback with a
-                    // null result instead of escaping the worker thread.
+                    // Each timeline is reported through its own callback; a failing timeline is
+                    // reported with a null result and its exception, and the rest still load.
                     try
                     {
                         var timelines = timelinesWithTimestamps.Select(a => a.Key).ToList();
       
+                        // The whole requested range is passed on, time of day included.
+                        var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-                        // Only the dates are kept, so the time of day in both bounds is dropped
-                        // before the range is passed on.
-                        var startDate = fromLocalTime.Date;
-                        var endDate = toLocalTime.Date;
-
-                  
-						// An empty query is passed for every timeline.
-						var query = "";
-						
 						// One service call per timeline; an empty dictionary makes no calls and
-						// reports an empty result.
+						// no callbacks.
 						foreach(var timeline in timelines)
 						{
-			           
-                            //Create a default group that should be used instead of missing parents.
-                            //It is passed in a Func so that group should not actually be created 
-                            //if it isn't used afterwards.
-                            Func<Group> defaultGroup = () => timelineEntityFactory.Create<Group>(timeline);
+                            try
+                            {
+                                var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
 
-                            //Create a default activity that should be passed to parser 
-                            //to be filled out with the data from the plugin's result.
-                            Func<Activity> defaultActivity = () => timelineEntityFactory.Create<Activity>(timeline);
+                                //Create a default group that should be used instead of missing parents.
+                                //It is passed in a Func so that group should not actually be created 
+                                //if it isn't used afterwards.
+                                Func<Group> defaultGroup = () => timelineEntityFactory.Create<Group>(timeline);
 
-                            //Parse activity data and construct structure based on grammar
-                            IEnumerable<Activity> activitiesdata = office365CalendarService.GetEventDataByDate(getDateFromDateTime(startDate),getDateFromDateTime(endDate), query, globalAppSettings.FirstDayOfWeek, timeline.Id.ToString(), defaultActivity, defaultGroup, default(DefaultNodeBehavior));
+                                //Create a default activity that should be passed to the importer
+                                //to be filled out with the data from the plugin's result.
+                                Func<Activity> defaultActivity = () => timelineEntityFactory.Create<Activity>(timeline);
 
+                                // The timeline's own token goes into the shared credentials first.
+                                if (exchangeCalendarTimeline.AccessToken != null)
+                                    credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+
+                                Activity[] activitiesdata = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, defaultGroup, defaultActivity,
+                                    fromLocalTime, toLocalTime, office365CalendarService, iPE.Decrypt, dayStartShift);
+
+                                onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [timeline] = new DayViewLoadResult(activitiesdata, Array.Empty<Folder>(), null) }, null);
+                            }
+                            catch (Exception e)
+                            {
+                                onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [timeline] = null }, e);
+                            }
 						}
-
-                        // Each timeline maps to a null DayViewLoadResult; the fetched activities
-                        // are not placed in the result.
-                        var result = timelines.ToDictionary(t => t, t => (DayViewLoadResult)null);
-                        // Called with a null exception on success; on failure the catch below
-                        // calls it once with a null result.
-                        onLoadComplete(result, null);
                     }
                     catch (Exception e)
                     {
+                        // Reached only when the timelines cannot be read or a callback throws.
                         onLoadComplete(null, e);
                     }
                 });

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Exchange365WS;
-using Exchange365WS.RequestData;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -181,6 +180,12 @@ public static class ExchangeCalendarImporter
                 from.GetShiftedTime(dayStartShift) != exchangeCalendarItem.Start.ToClockLocalTime())
                 continue;
 
+            // The fetch window is wider than [from, to]; timed items outside it are skipped, as on
+            // the token path.
+            if (!exchangeCalendarItem.IsAllDayEvent &&
+                (exchangeCalendarItem.Start.ToClockLocalTime() >= to || exchangeCalendarItem.End.ToClockLocalTime() <= from))
+                continue;
+
             var activity = getNewActivity();
             activity.SourceId = exchangeCalendarItem.ItemId.Id;
             activity.DisplayName = exchangeCalendarItem.Subject +
@@ -206,8 +211,7 @@ public static class ExchangeCalendarImporter
             }
             else
             {
-                // Clamps the event to [from, to]; unlike the token path, events entirely outside
-                // that range are not skipped here.
+                // Clamps the event to [from, to].
                 activity.StartTime = from > exchangeCalendarItem.Start.ToClockLocalTime()
                     ? from
                     : exchangeCalendarItem.Start.ToClockLocalTime();

@@ -11,6 +11,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         /// <summary>
+        /// The registered timeline type, so the wizard creates its timelines through the
+        /// registered factory.
+        /// </summary>
+        public const string ExchangeCalendarSourceId = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+
+        /// <summary>
+        /// Update interval in seconds when the wizard's field is left empty.
+        /// </summary>
+        public const int DefaultFetchInterval = 300;
+
+        /// <summary>
+        /// Timeline property keys of the password login's user; the importer reads the user name
+        /// under the same key.
+        /// </summary>
+        public const string ExchangeCalendarUserEmailId = "ExchangeUserEmail";
+        public const string ExchangeCalendarUserNameId = "ExchangeUserName";
+
+        /// <summary>
         /// Configures the Office 365 Calendar services.
         /// </summary>
         /// <param name="services">The service collection.</param>

@@ -1,5 +1,4 @@
 using System;
-using Finkit.ManicTime.Client.Shared.ExtensionMethods;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Timelines;
 

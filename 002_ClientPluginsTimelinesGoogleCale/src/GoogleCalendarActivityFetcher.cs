@@ -1,17 +1,11 @@
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Common.Activities.Changes;
 
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Annotations;
-using Finkit.ManicTime.Plugins.Changes;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.Time;
-using Finkit.ManicTime.Shared.Utils;
-using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
 using ManicTime.GoogleCalendar;
 

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
-using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

@@ -34,8 +34,8 @@ public class GoogleCalendarService
     {
         _clientSecret = "YOUR_CLIENT_SECRET";
         _clientId = "YOUR_CLIENT_ID.apps.googleusercontent.com";
-        // storeAsync is passed as true to FileDataStore; tokens are kept under keyPath.
-        _fileDataStore = new FileDataStore(keyPath, storeAsync: true);
+        // keyPath is a full path, so tokens are kept in that folder itself.
+        _fileDataStore = new FileDataStore(keyPath, fullPath: true);
     }
 
     public async Task<UserCredential> GetCredentialsAsync(string timelineKey, CancellationToken cancellationToken)

@@ -160,7 +160,7 @@ Timeline LoadTimeline(string type, string path)
     {
         if (field.Name == "Properties")
             foreach (var property in field.Value.EnumerateObject())
-                timeline.Properties[property.Name] = property.Value.Clone();
+                timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         else
             timeline.GetType().GetProperty(field.Name)?.SetValue(timeline, field.Value.Deserialize(timeline.GetType().GetProperty(field.Name).PropertyType));
     }
@@ -168,7 +168,7 @@ Timeline LoadTimeline(string type, string path)
 }
 
 static void PrintActivity(Finkit.ManicTime.Plugins.Activities.Activity activity) =>
-    Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} | {activity.DisplayName} | {activity.Group?.DisplayName}{(activity.IsActive ? "" : " | inactive")}");
+    Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} | {activity.DisplayName} | {activity.Group?.DisplayName} #{activity.Group?.Color:X8}{(activity.IsActive ? "" : " | inactive")}");
 
 static void PrintError(string who, Exception error)
 {

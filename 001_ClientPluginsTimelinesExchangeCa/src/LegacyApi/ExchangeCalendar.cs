@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     {
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            var urlAddress = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            var urlAddress = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 
             var binding = new BasicHttpBinding();
             // Transport mode sends requests over HTTPS, so the Basic credentials set below travel

@@ -1,7 +1,4 @@
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Main.Controls.Buttons;
-using Finkit.ManicTime.Client.Main.Controls.Wizards;
-using Finkit.ManicTime.Client.Main.Tools.Extensions;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Util.Store;

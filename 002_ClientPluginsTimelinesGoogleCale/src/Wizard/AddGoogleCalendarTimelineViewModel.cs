@@ -264,10 +264,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				if (_userCredential == null)
 					return false;
 
-				googleTimeline = (GoogleCalendarTimeline)_timelineFactory.Create("googleCalendar", "ManicTime.GoogleCalendar.GoogleCalendarTimeline");
+				googleTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "ManicTime.GoogleCalendar.GoogleCalendarTimeline");
 
 				googleTimeline.TimelineKey = _tempUniqueToken;
-				googleTimeline.SourceTypeName = "googleCalendar";
+				googleTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				googleTimeline.SourceAddress = "";
 			}
 			else
