@@ -17,7 +17,7 @@ namespace ClientPlugins.Tests;
 /// Joins the plug-ins as the example host does: host services, every configurator, a Func for every
 /// registered service, then every [Plugin] class.
 /// </summary>
-internal sealed class TestHost
+public sealed class TestHost
 {
     public TimelineRegistry Registry { get; } = new();
     public GlobalAppSettings Settings { get; }

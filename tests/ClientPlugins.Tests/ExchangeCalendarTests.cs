@@ -1,0 +1,112 @@
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ManicTime.Office365Calendar;
+using ManicTime.Office365Calendar.Models;
+using Xunit;
+using static ClientPlugins.Tests.CalendarServerFixture;
+
+namespace ClientPlugins.Tests;
+
+[Collection("calendar server")]
+public class ExchangeCalendarTests
+{
+    private static readonly DateTime Day = new(2026, 12, 14);
+
+    private static DateTime Min(DateTime first, DateTime second) => first < second ? first : second;
+
+    private static (TestHost host, ExchangeCalendarTimeline timeline) TokenTimeline(string accessToken, params string[] selectedCalendars)
+    {
+        var host = new TestHost(TestHost.NewFolder());
+        var timeline = (ExchangeCalendarTimeline)host.Registry.Create(ExchangeCalendarPluginServiceConfigurator.ExchangeCalendarSourceId, null);
+        timeline.AccessToken = accessToken;
+        timeline.ValidUntilUtc = DateTime.UtcNow.AddHours(1).ToString("o");
+        timeline.SerializedTokenCache = [1, 2, 3];
+        timeline.SelectedCalendars = selectedCalendars.Length == 0 ? null : selectedCalendars;
+        return (host, timeline);
+    }
+
+    [Fact]
+    public void DayViewGivesTheSelectedCalendarsEventsOneGroupPerCalendar()
+    {
+        var (host, timeline) = TokenTimeline("t0k3n", "work", "home");
+
+        var (activities, error) = LoadDay(host, timeline, Day, Day.AddDays(1));
+
+        Assert.Null(error);
+        Assert.Equal(new[]
+        {
+            $"{Local("2026-12-14T09:00"):dd HH:mm}-{Local("2026-12-14T10:00"):dd HH:mm} Sync, location: 'Room 4', category: A, B [Work FF2276D4]",
+            $"{Local("2026-12-14T23:30"):dd HH:mm}-{Min(Local("2026-12-15T01:30"), Day.AddDays(1)):dd HH:mm} Late review [Work FF2276D4]",
+            "14 00:00-15 00:00 Conference, location: 'Berlin' [Work FF2276D4] inactive",
+            $"{Local("2026-12-14T16:00"):dd HH:mm}-{Local("2026-12-14T17:00"):dd HH:mm} Dentist, location: 'Main St' [Home FF32A852]"
+        }, activities.Select(Describe));
+    }
+
+    [Fact]
+    public void DayViewWithoutSelectedCalendarsGivesTheDefaultCalendarInOneGroupAndAWrongTokenGivesTheError()
+    {
+        var (host, timeline) = TokenTimeline("t0k3n");
+
+        var (activities, _) = LoadDay(host, timeline, Day, Day.AddDays(1));
+
+        Assert.Equal(new[] { "Sync", "Late review", "Conference" }, activities.Select(a => a.DisplayName.Split(',')[0]));
+        Assert.Single(activities.Select(a => a.Group).Distinct());
+        Assert.Equal("Exchange", activities[0].Group.DisplayName);
+
+        var (wrongHost, wrong) = TokenTimeline("wrong");
+        var (none, error) = LoadDay(wrongHost, wrong, Day, Day.AddDays(1));
+        Assert.Null(none);
+        Assert.Contains("401", error.GetBaseException().Message);
+    }
+
+    [Fact]
+    public void ActivitiesComeDayByDayNewestFirstWithAnAllDayEventOnItsFirstDayOnly()
+    {
+        var (host, timeline) = TokenTimeline("t0k3n", "work", "home");
+        var day = (int)(Day.Ticks / TimeSpan.TicksPerDay);
+
+        var activities = host.Registry.ActivityFetchers[ExchangeCalendarLoaderPluginConstants.TimelineTypeName]
+            .Enumerate(timeline, day - 1, day + 2, "", default).ToArray();
+
+        Assert.Equal(activities.OrderByDescending(a => a.StartTime.Date), activities);
+        Assert.Equal(new[] { 13, 14 }, activities.Select(a => a.StartTime.Day).Distinct().Order().Take(2));
+        Assert.Equal(Day, Assert.Single(activities, a => a.DisplayName.StartsWith("Conference")).StartTime);
+        Assert.Contains(activities, a => a.DisplayName == "Planning, category: Team");
+    }
+
+    [Fact]
+    public void TimesAreReadInTheOwnersZoneAndClippedToTheRange()
+    {
+        var item = new CalendarItem
+        {
+            Start = new CalendarItemTime { DateTime = new DateTime(2026, 12, 14, 9, 0, 0) },
+            End = new CalendarItemTime { DateTime = new DateTime(2026, 12, 14, 11, 0, 0) }
+        };
+        var start = Local("2026-12-14T09:00");
+        var end = Local("2026-12-14T11:00");
+
+        var whole = CalendarItemService.GetTimes(item, Mailbox, start.AddHours(-1), end.AddHours(1));
+        Assert.Equal((start, end), (whole.StartTime, whole.EndTime));
+        var clipped = CalendarItemService.GetTimes(item, Mailbox, start.AddHours(1), end.AddHours(-0.5));
+        Assert.Equal((start.AddHours(1), end.AddHours(-0.5)), (clipped.StartTime, clipped.EndTime));
+        Assert.Null(CalendarItemService.GetTimes(item, Mailbox, end, end.AddHours(1)));
+        Assert.Null(CalendarItemService.GetTimes(item, Mailbox, start.AddHours(-1), start));
+    }
+
+    [Fact]
+    public void CredentialsAreReadBackFromATimeline()
+    {
+        var (_, timeline) = TokenTimeline("t0k3n");
+        timeline.ValidUntilUtc = "2030-01-02T03:04:05Z";
+        timeline.SerializedTokenCache = [1, 255, 256];
+        var credentials = new Office365Credentials();
+
+        credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+
+        Assert.Equal(new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero), credentials.ValidUntilUtc);
+        Assert.Equal("t0k3n", credentials.AccessToken);
+        Assert.Equal(new byte[] { 1, 255, 0 }, credentials.SerializedTokenCache);
+        timeline.ValidUntilUtc = "not a time";
+        credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+        Assert.Equal(DateTimeOffset.MinValue, credentials.ValidUntilUtc);
+    }
+}
