@@ -33,7 +33,10 @@ namespace Finkit.ManicTime.Shared.Helpers
         /// </summary>
         public static int GetRandomColor(string text)
         {
-            var random = new Random(StringComparer.Ordinal.GetHashCode(text ?? "") & 0x7fffffff);
+            var seed = 17;
+            foreach (var character in text ?? "")
+                seed = unchecked(seed * 31 + character);
+            var random = new Random(seed & 0x7fffffff);
             return ColorHelper.RgbValuesToColor(random.Next(256), random.Next(256), random.Next(256));
         }
     }

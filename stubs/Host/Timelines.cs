@@ -157,7 +157,6 @@ namespace Finkit.ManicTime.Plugins.Folders
 {
     public class Folder
     {
-        public string DisplayName { get; set; }
     }
 }
 

@@ -56,8 +56,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
