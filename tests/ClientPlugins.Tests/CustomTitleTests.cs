@@ -65,6 +65,7 @@ public class CustomTitleTests
             "# chrome\t(.+)",
             "chrome\t(.+?)\\.pdf - Google Chrome\t(.+) - Google Chrome",
             "chrome\t(\\w+) - Google Chrome",
+            "word\t(.+) - Word\tnever\t$1\tskipped",
             "word\t(.+) - Word\t \t$1 (Word)",
             "notepad\t^(.+) - Notepad$\t^(.+) - Notepad$\tNP $1\tdoc $1"));
         File.WriteAllText(Path.Combine(assemblyDir, "PluginData\\welmevik\\CustomTitle\\CustomTitle.txt"),
