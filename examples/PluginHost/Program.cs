@@ -3,17 +3,9 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
-using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -28,32 +20,10 @@ if (arguments.Count == 0)
     return 2;
 }
 
-var pluginAssembly = typeof(Plugins.Visio.VisioRetriever).Assembly;
-var appSettings = new GlobalAppSettings(contentDir);
-foreach (var setting in settings)
-    appSettings.Set(setting[..setting.IndexOf('=')], setting[(setting.IndexOf('=') + 1)..]);
-var registry = new TimelineRegistry();
-var pluginContext = new PluginContext(pluginAssembly.GetName().Name, Path.GetDirectoryName(pluginAssembly.Location), contentDir);
-var services = new ServiceCollection()
-    .AddSingleton(appSettings).AddSingleton(pluginContext).AddSingleton<ITranslator, Translator>()
-    .AddSingleton<ITimelineTypeRegistry>(registry).AddSingleton<ISourceTypeRegistry>(registry)
-    .AddSingleton<ITimelineFactory>(registry).AddSingleton<ITimelineEntityFactory>(registry)
-    .AddSingleton<TimelinesMessageClient>().AddSingleton<IPE, PlainPE>();
-foreach (var type in LoadableTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
-{
-    var configurator = type.GetConstructor([typeof(PluginContext)]) != null
-        ? Activator.CreateInstance(type, pluginContext) : Activator.CreateInstance(type);
-    ((IServiceConfigurator)configurator).ConfigureServices(services);
-}
-var makeFunc = typeof(HostFuncs).GetMethod(nameof(HostFuncs.Make));
-foreach (var serviceType in services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition).Distinct().ToList())
-    services.AddSingleton(typeof(Func<>).MakeGenericType(serviceType), sp => makeFunc.MakeGenericMethod(serviceType).Invoke(null, [sp]));
-var provider = services.BuildServiceProvider();
-foreach (var type in LoadableTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
-{
-    try { ActivatorUtilities.CreateInstance(provider, type); }
-    catch (Exception e) { PrintError(type.Name, e); }
-}
+var pluginContext = new PluginContext(HostContainer.PluginAssembly.GetName().Name, Path.GetDirectoryName(HostContainer.PluginAssembly.Location), contentDir);
+var host = new HostContainer(pluginContext, settings, (type, e) => PrintError(type.Name, e));
+var registry = host.Registry;
+var provider = host.Provider;
 
 switch (arguments[0])
 {
@@ -141,13 +111,6 @@ string TakeOption(string name)
     return value;
 }
 
-// WPF types (the wizard views) cannot load here; the rest can.
-Type[] LoadableTypes()
-{
-    try { return pluginAssembly.GetTypes(); }
-    catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
-}
-
 static int Day(string date) => (int)(DateTime.Parse(date, CultureInfo.InvariantCulture).Ticks / TimeSpan.TicksPerDay);
 
 static string TypeName(object value) => value?.GetType().Name ?? "none";
@@ -175,9 +138,4 @@ static void PrintError(string who, Exception error)
     while (error is AggregateException { InnerException: not null } || error is TargetInvocationException { InnerException: not null })
         error = error.InnerException;
     Console.WriteLine($"error: {who}: {error.GetType().Name}: {error.Message}");
-}
-
-static class HostFuncs
-{
-    public static Func<T> Make<T>(IServiceProvider provider) => () => provider.GetRequiredService<T>();
 }

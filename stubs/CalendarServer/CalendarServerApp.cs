@@ -88,7 +88,7 @@ public static class CalendarServerApp
 
         object Entry(CalendarData data, Calendar c) => new
         {
-            kind = "calendar#calendarListEntry", id = c.Id, summary = c.Name, description = c.Name,
+            kind = "calendar#calendarListEntry", id = c.Id, summary = c.Name,
             backgroundColor = c.Color, colorId = (data.Calendars.IndexOf(c) + 1).ToString(CultureInfo.InvariantCulture)
         };
 
@@ -108,7 +108,7 @@ public static class CalendarServerApp
         google.MapGet("/colors", () => Results.Json(new
         {
             kind = "calendar#colors",
-            calendar = CalendarData.Load(dataFile).Calendars.Select((c, i) => (c, i)).ToDictionary(x => (x.i + 1).ToString(CultureInfo.InvariantCulture), x => new { background = x.c.Color, foreground = "#1d1d1d" })
+            calendar = CalendarData.Load(dataFile).Calendars.Select((c, i) => (c, i)).ToDictionary(x => (x.i + 1).ToString(CultureInfo.InvariantCulture), x => new { background = x.c.Color })
         }));
 
         google.MapGet("/calendars/{calendarId}/events", (string calendarId, string timeMin, string timeMax, int? pageToken) =>

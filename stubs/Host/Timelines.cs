@@ -54,7 +54,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
             this.getDefaultDisplayName = getDefaultDisplayName;
         }
 
-        public Guid Id { get; set; } = Guid.NewGuid();
         public TimelineType TimelineType { get; }
         public string GenericTypeName { get; set; }
         public string SourceTypeName { get; set; }

@@ -36,7 +36,7 @@ public sealed class CalendarServerFixture : IAsyncLifetime
     /// <summary>
     /// Runs the registered day view loader for one timeline and waits for its callback.
     /// </summary>
-    public static (Activity[] activities, Exception error) LoadDay(TestHost host, Timeline timeline, DateTime from, DateTime to)
+    public static (Activity[] activities, Exception error) LoadDay(HostContainer host, Timeline timeline, DateTime from, DateTime to)
     {
         var result = new TaskCompletionSource<(Activity[], Exception)>();
         host.Registry.DayViewLoaders[timeline.TimelineType.Name].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,

@@ -12,13 +12,13 @@ public class CustomTitleTests
     private static ApplicationInfo Window(string process, string title, int? processId = null) =>
         new() { ProcessName = process, WindowTitle = title, ProcessId = processId };
 
-    private static (TestHost host, IDocumentRetreiver retriever, string rulesFile) Start(string rules, params string[] settings)
+    private static (HostContainer host, IDocumentRetreiver retriever, string rulesFile) Start(string rules, params string[] settings)
     {
         var content = TestHost.NewFolder();
         var rulesFile = Path.Combine(content, "CustomTitle.txt");
         if (rules != null)
             File.WriteAllText(rulesFile, rules);
-        var host = new TestHost(content, null, settings);
+        var host = TestHost.Start(content, null, settings);
         return (host, host.Provider.GetServices<IDocumentRetreiver>().OfType<CustomTitleRetreiver>().Single(), rulesFile);
     }
 
@@ -42,16 +42,16 @@ public class CustomTitleTests
     {
         var content = TestHost.NewFolder();
         File.WriteAllText(Path.Combine(content, "OLD_RULES_FILE_NAME"), "chrome\t(.+)");
-        new TestHost(content);
+        TestHost.Start(content);
         Assert.Equal("chrome\t(.+)", File.ReadAllText(Path.Combine(content, "CustomTitle.txt")));
         Assert.False(File.Exists(Path.Combine(content, "OLD_RULES_FILE_NAME")));
 
         var second = TestHost.NewFolder();
-        new TestHost(second);
+        TestHost.Start(second);
         var defaultRules = File.ReadAllText(Path.Combine(second, "CustomTitle.txt"));
         File.WriteAllText(Path.Combine(second, "OLD_RULES_FILE_NAME"), defaultRules);
         File.WriteAllText(Path.Combine(second, "CustomTitle.txt"), "mine");
-        new TestHost(second);
+        TestHost.Start(second);
         Assert.False(File.Exists(Path.Combine(second, "OLD_RULES_FILE_NAME")));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(second, "CustomTitle.txt")));
     }
@@ -70,7 +70,7 @@ public class CustomTitleTests
             "notepad\t^(.+) - Notepad$\t^(.+) - Notepad$\tNP $1\tdoc $1"));
         File.WriteAllText(Path.Combine(assemblyDir, "PluginData\\welmevik\\CustomTitle\\CustomTitle.txt"),
             "chrome\t(.+) - Google Chrome" + Environment.NewLine + "excel\t(.+) - Excel");
-        var retriever = new TestHost(content, assemblyDir).Provider.GetServices<IDocumentRetreiver>().OfType<CustomTitleRetreiver>().Single();
+        var retriever = TestHost.Start(content, assemblyDir).Provider.GetServices<IDocumentRetreiver>().OfType<CustomTitleRetreiver>().Single();
 
         var pdf = retriever.GetDocument(Window("CHROME", "Invoice 42.pdf - Google Chrome"));
         Assert.Equal(("Invoice 42", "Invoice 42.pdf", "CT"), (pdf.DocumentGroupName, pdf.DocumentName, pdf.DocumentType));

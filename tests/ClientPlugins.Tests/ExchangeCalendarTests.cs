@@ -13,9 +13,9 @@ public class ExchangeCalendarTests
 
     private static DateTime Min(DateTime first, DateTime second) => first < second ? first : second;
 
-    private static (TestHost host, ExchangeCalendarTimeline timeline) TokenTimeline(string accessToken, params string[] selectedCalendars)
+    private static (HostContainer host, ExchangeCalendarTimeline timeline) TokenTimeline(string accessToken, params string[] selectedCalendars)
     {
-        var host = new TestHost(TestHost.NewFolder());
+        var host = TestHost.Start(TestHost.NewFolder());
         var timeline = (ExchangeCalendarTimeline)host.Registry.Create(ExchangeCalendarPluginServiceConfigurator.ExchangeCalendarSourceId, null);
         timeline.AccessToken = accessToken;
         timeline.ValidUntilUtc = DateTime.UtcNow.AddHours(1).ToString("o");

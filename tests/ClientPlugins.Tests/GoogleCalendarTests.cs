@@ -14,12 +14,12 @@ public class GoogleCalendarTests
     /// <summary>
     /// A timeline whose key has the token file a sign-in would have left in the key folder.
     /// </summary>
-    private static (TestHost host, GoogleCalendarTimeline timeline) SignedInTimeline(string accessToken, params string[] calendars)
+    private static (HostContainer host, GoogleCalendarTimeline timeline) SignedInTimeline(string accessToken, params string[] calendars)
     {
         var content = TestHost.NewFolder();
         new FileDataStore(Path.Combine(content, "Keys"), true)
             .StoreAsync("key1", new TokenResponse { AccessToken = accessToken, ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow }).Wait();
-        var host = new TestHost(content);
+        var host = TestHost.Start(content);
         var timeline = (GoogleCalendarTimeline)host.Registry.Create(GoogleCalendarPlugin.TimelineTypeName, null);
         timeline.TimelineKey = "key1";
         timeline.CalendarsToShow = calendars;

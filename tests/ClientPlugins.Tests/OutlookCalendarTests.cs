@@ -13,7 +13,7 @@ public class OutlookCalendarTests
     [Fact]
     public void PluginRegistersTheTimelineWithItsLoaderFetcherWizardAndSourceType()
     {
-        var registry = new TestHost(TestHost.NewFolder()).Registry;
+        var registry = TestHost.Start(TestHost.NewFolder()).Registry;
 
         var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName));
         Assert.Equal(OutlookCalendarPlugin.SourceTypeName, timeline.SourceTypeName);
@@ -26,7 +26,7 @@ public class OutlookCalendarTests
     [Fact]
     public void LoaderReportsEachTimelinesErrorThroughItsOwnCallback()
     {
-        var registry = new TestHost(TestHost.NewFolder()).Registry;
+        var registry = TestHost.Start(TestHost.NewFolder()).Registry;
         var first = registry.Create(OutlookCalendarPlugin.TimelineTypeName, null);
         var second = registry.Create(OutlookCalendarPlugin.TimelineTypeName, null);
         var reports = new List<(Dictionary<Timeline, DayViewLoadResult> result, Exception error)>();

@@ -73,9 +73,7 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DateTimePrecisionType
     {
-        Default,
-        Seconds,
-        Milliseconds
+        Default
     }
 
     [XmlType(Namespace = EwsNamespaces.Messages)]
@@ -96,8 +94,6 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum DefaultShapeNamesType
     {
-        IdOnly,
-        Default,
         AllProperties
     }
 
@@ -125,9 +121,7 @@ namespace Exchange365WS
     [XmlType(Namespace = EwsNamespaces.Types)]
     public enum ItemQueryTraversalType
     {
-        Shallow,
-        SoftDeleted,
-        Associated
+        Shallow
     }
 
     [XmlType(Namespace = EwsNamespaces.Messages)]

@@ -39,7 +39,6 @@ namespace ManicTime.Office365Calendar.Models
     public class CalendarItemTime
     {
         [JsonPropertyName("dateTime")] public DateTime DateTime { get; set; }
-        [JsonPropertyName("timeZone")] public string TimeZone { get; set; }
     }
 
     public class CalendarWithItems

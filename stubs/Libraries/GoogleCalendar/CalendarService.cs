@@ -32,8 +32,6 @@ namespace Google.Apis.Calendar.v3
         public override string Name => "calendar";
         public override string BaseUri => Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_URL") ?? "https://www.googleapis.com/calendar/v3/";
         public override string BasePath => "calendar/v3/";
-        public override string BatchUri => BaseUri + "batch";
-        public override string BatchPath => "batch/calendar/v3";
         public override IList<string> Features => Array.Empty<string>();
     }
 

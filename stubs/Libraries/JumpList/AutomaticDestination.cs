@@ -11,7 +11,6 @@ namespace JumpList.Automatic
 {
     public class DestListEntry
     {
-        public int EntryNumber { get; set; }
         public string Path { get; set; }
         public DateTimeOffset LastModified { get; set; }
     }
@@ -22,7 +21,6 @@ namespace JumpList.Automatic
 
         public AutomaticDestination(string sourceFile)
         {
-            SourceFile = sourceFile;
             using var root = RootStorage.OpenRead(sourceFile);
             using var destList = root.OpenStream("DestList");
             var bytes = new byte[destList.Length];
@@ -30,13 +28,11 @@ namespace JumpList.Automatic
             DestListEntries = ReadDestList(bytes);
         }
 
-        public string SourceFile { get; }
-
         public IReadOnlyList<DestListEntry> DestListEntries { get; }
 
         /// <summary>
-        /// A 32-byte header (version, entry count, ...), then one record an entry: the entry number
-        /// at 0x58, the last-used FILETIME at 0x64 and the path's length in UTF-16 characters at 0x70
+        /// A 32-byte header (version, entry count, ...), then one record an entry: the last-used
+        /// FILETIME at 0x64 and the path's length in UTF-16 characters at 0x70
         /// (version 1) or 0x80 (version 3 and later, which also end each record with 4 more bytes).
         /// </summary>
         private static List<DestListEntry> ReadDestList(byte[] bytes)
@@ -54,7 +50,6 @@ namespace JumpList.Automatic
                 int pathLength = BitConverter.ToUInt16(bytes, position + pathLengthOffset);
                 entries.Add(new DestListEntry
                 {
-                    EntryNumber = BitConverter.ToInt32(bytes, position + 0x58),
                     LastModified = DateTimeOffset.FromFileTime(BitConverter.ToInt64(bytes, position + 0x64)),
                     Path = Encoding.Unicode.GetString(bytes, position + pathLengthOffset + 2, pathLength * 2)
                 });
