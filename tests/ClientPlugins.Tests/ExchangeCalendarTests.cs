@@ -1,6 +1,8 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
+using System.ServiceModel.Security;
+using System.Text;
 using Xunit;
 using static ClientPlugins.Tests.CalendarServerFixture;
 
@@ -11,7 +13,22 @@ public class ExchangeCalendarTests
 {
     private static readonly DateTime Day = new(2026, 12, 14);
 
-    private static DateTime Min(DateTime first, DateTime second) => first < second ? first : second;
+    // The end of the day views: one in the morning of the next day in the mailbox zone, so "Late review"
+    // (23:30-01:30 there) is clipped in any machine zone.
+    private static readonly DateTime To = Local("2026-12-15T01:00");
+
+    /// <summary>
+    /// The default calendar's events in the day view from Day to To as Describe shows them, with the
+    /// group's name and colour and the all-day conference's line as given.
+    /// </summary>
+    private static IEnumerable<string> WorkCalendar(string group, string conference) => new[]
+    {
+        Shown("2026-12-14T09:00", "2026-12-14T10:00", Day, To, $"Sync, location: 'Room 4', category: A, B [{group}]"),
+        Shown("2026-12-14T23:30", "2026-12-15T01:30", Day, To, $"Late review [{group}]"),
+        conference,
+        Shown("2026-12-13T14:00", "2026-12-13T15:00", Day, To, $"Planning, category: Team [{group}]"),
+        Shown("2026-12-12T11:00", "2026-12-12T12:00", Day, To, $"Retro, location: 'Room 1' [{group}]")
+    }.Where(line => line != null);
 
     private static (HostContainer host, ExchangeCalendarTimeline timeline) TokenTimeline(string accessToken, params string[] selectedCalendars)
     {
@@ -29,16 +46,12 @@ public class ExchangeCalendarTests
     {
         var (host, timeline) = TokenTimeline("t0k3n", "work", "home");
 
-        var (activities, error) = LoadDay(host, timeline, Day, Day.AddDays(1));
+        var (activities, error) = LoadDay(host, timeline, Day, To);
 
         Assert.Null(error);
-        Assert.Equal(new[]
-        {
-            $"{Local("2026-12-14T09:00"):dd HH:mm}-{Local("2026-12-14T10:00"):dd HH:mm} Sync, location: 'Room 4', category: A, B [Work FF2276D4]",
-            $"{Local("2026-12-14T23:30"):dd HH:mm}-{Min(Local("2026-12-15T01:30"), Day.AddDays(1)):dd HH:mm} Late review [Work FF2276D4]",
-            "14 00:00-15 00:00 Conference, location: 'Berlin' [Work FF2276D4] inactive",
-            $"{Local("2026-12-14T16:00"):dd HH:mm}-{Local("2026-12-14T17:00"):dd HH:mm} Dentist, location: 'Main St' [Home FF32A852]"
-        }, activities.Select(Describe));
+        Assert.Equal(WorkCalendar("Work FF2276D4", $"14 00:00-{To:dd HH:mm} Conference, location: 'Berlin' [Work FF2276D4] inactive")
+            .Append(Shown("2026-12-14T16:00", "2026-12-14T17:00", Day, To, "Dentist, location: 'Main St' [Home FF32A852]")),
+            activities.Select(Describe));
     }
 
     [Fact]
@@ -46,16 +59,43 @@ public class ExchangeCalendarTests
     {
         var (host, timeline) = TokenTimeline("t0k3n");
 
-        var (activities, _) = LoadDay(host, timeline, Day, Day.AddDays(1));
+        var (activities, _) = LoadDay(host, timeline, Day, To);
 
-        Assert.Equal(new[] { "Sync", "Late review", "Conference" }, activities.Select(a => a.DisplayName.Split(',')[0]));
+        Assert.Equal(WorkCalendar("Exchange FF2276D4", $"14 00:00-{To:dd HH:mm} Conference, location: 'Berlin' [Exchange FF2276D4] inactive"),
+            activities.Select(Describe));
         Assert.Single(activities.Select(a => a.Group).Distinct());
-        Assert.Equal("Exchange", activities[0].Group.DisplayName);
 
         var (wrongHost, wrong) = TokenTimeline("wrong");
         var (none, error) = LoadDay(wrongHost, wrong, Day, Day.AddDays(1));
         Assert.Null(none);
         Assert.Contains("401", error.GetBaseException().Message);
+    }
+
+    [Fact]
+    public void ThePasswordLoginGivesTheDefaultCalendarInOneExchangeGroupAndAWrongPasswordGivesTheError()
+    {
+        var host = TestHost.Start(TestHost.NewFolder());
+        ExchangeCalendarTimeline PasswordTimeline(string password)
+        {
+            var timeline = (ExchangeCalendarTimeline)host.Registry.Create(ExchangeCalendarPluginServiceConfigurator.ExchangeCalendarSourceId, null);
+            timeline.Properties[ExchangeCalendarPluginServiceConfigurator.ExchangeCalendarUserNameId] = "ann@example.org";
+            // Protected as the host's IPE keeps it.
+            timeline.Properties["EncryptedPassword"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
+            return timeline;
+        }
+
+        var (activities, error) = LoadDay(host, PasswordTimeline("pw"), Day, To);
+
+        Assert.Null(error);
+        // This path keeps an all-day event when its start in this machine's zone is the day's start.
+        Assert.Equal(WorkCalendar("Exchange FF2276D4",
+                Local("2026-12-14T00:00") == Day ? $"14 00:00-{To:dd HH:mm} Conference, location: 'Berlin' [Exchange FF2276D4] inactive" : null),
+            activities.Select(Describe));
+        Assert.Single(activities.Select(a => a.Group).Distinct());
+
+        var (none, wrong) = LoadDay(host, PasswordTimeline("bad"), Day, To);
+        Assert.Null(none);
+        Assert.IsType<MessageSecurityException>(wrong);
     }
 
     [Fact]

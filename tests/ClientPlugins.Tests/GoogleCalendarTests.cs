@@ -30,20 +30,24 @@ public class GoogleCalendarTests
     public void DayViewGivesTheCalendarsEventsClippedWithAllDayEventsInactive()
     {
         var (host, timeline) = SignedInTimeline("t0k3n", "work", "home");
+        // A range from the mailbox's times, so "Sync" (09:00-10:00 there) and "Late review" (23:30-01:30)
+        // are clipped in any machine zone.
         var from = Local("2026-12-14T09:30");
+        var to = Local("2026-12-15T01:00");
 
-        var (activities, error) = LoadDay(host, timeline, from, Day.AddDays(1));
+        var (activities, error) = LoadDay(host, timeline, from, to);
 
         Assert.Null(error);
         Assert.Equal(new[]
         {
-            $"{from:dd HH:mm}-{Local("2026-12-14T10:00"):dd HH:mm} Sync (Room 4) [Work FF2276D4]",
-            $"{Local("2026-12-14T23:30"):dd HH:mm}-15 00:00 Late review [Work FF2276D4]",
-            $"{from:dd HH:mm}-15 00:00 Conference (Berlin) [Work FF2276D4] inactive",
-            $"{Local("2026-12-14T16:00"):dd HH:mm}-{Local("2026-12-14T17:00"):dd HH:mm} Dentist (Main St) [Home FF32A852]"
-        }, activities.Select(Describe));
+            Shown("2026-12-14T09:00", "2026-12-14T10:00", from, to, "Sync (Room 4) [Work FF2276D4]"),
+            Shown("2026-12-14T23:30", "2026-12-15T01:30", from, to, "Late review [Work FF2276D4]"),
+            // The all-day conference shows where it covers the whole range: the 14th and 15th of this machine's days.
+            Day <= from && to <= Day.AddDays(2) ? $"{from:dd HH:mm}-{to:dd HH:mm} Conference (Berlin) [Work FF2276D4] inactive" : null,
+            Shown("2026-12-14T16:00", "2026-12-14T17:00", from, to, "Dentist (Main St) [Home FF32A852]")
+        }.Where(line => line != null), activities.Select(Describe));
         Assert.All(activities, a => Assert.StartsWith(a.Group.GroupId + "-", a.SourceId));
-        Assert.NotEqual(activities[0].Group.GroupId, activities[3].Group.GroupId);
+        Assert.NotEqual(activities[0].Group.GroupId, activities[^1].Group.GroupId);
     }
 
     [Fact]
@@ -83,7 +87,14 @@ public class GoogleCalendarTests
             .Enumerate(timeline, day - 2, day + 1, "", default).ToArray();
 
         Assert.Equal(activities.OrderByDescending(a => a.StartTime.Date), activities);
-        var timed = new[] { "Dentist (Main St)", "Sync (Room 4)", "Planning", "Retro (Room 1)" };
-        Assert.Equal(timed, activities.Select(a => a.DisplayName).Where(timed.Contains));
+        var timed = new[]
+        {
+            ("Dentist (Main St)", "2026-12-14T16:00", "2026-12-14T17:00"), ("Sync (Room 4)", "2026-12-14T09:00", "2026-12-14T10:00"),
+            ("Planning", "2026-12-13T14:00", "2026-12-13T15:00"), ("Retro (Room 1)", "2026-12-12T11:00", "2026-12-12T12:00")
+        };
+        // The days asked for, newest first, each with its timed events, latest ending first.
+        var expected = new[] { Day, Day.AddDays(-1), Day.AddDays(-2) }.SelectMany(date => timed
+            .Where(e => Overlaps(e.Item2, e.Item3, date, date.AddDays(1))).OrderByDescending(e => Local(e.Item3)).Select(e => e.Item1));
+        Assert.Equal(expected, activities.Select(a => a.DisplayName).Where(name => timed.Any(e => e.Item1 == name)));
     }
 }
