@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // into _serializedTokenCache before credentials are saved.
             pca.UserTokenCache.SetAfterAccess(OnTokenCacheAfterAccess);
             var result = await pca.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
-            _globalCredentials.SetGlobalCredentials(result, _serializedTokenCache, "Authenticated as new user.");
+            _globalCredentials.SetGlobalCredentials(result, _serializedTokenCache, TokenCacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -62,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Called without the cancellation token, so this step cannot be cancelled.
                 var result = await pca.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 
-                _globalCredentials.SetGlobalCredentials(result, _serializedTokenCache, Office365Calendar_ResX.TokenRefreshText);
+                _globalCredentials.SetGlobalCredentials(result, _serializedTokenCache, TokenCacheFormat);
             }
             catch (MsalUiRequiredException x)
             {

@@ -1,8 +1,7 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     /// <summary>
-    /// Resource strings: the Graph scopes asked for at sign-in, and the note saved with a refreshed
-    /// token.
+    /// Resource strings: the Graph scopes asked for at sign-in.
     /// </summary>
     public static class Office365Calendar_ResX
     {
@@ -10,6 +9,5 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public const string Scopes_OfflineAccess = "offline_access";
         public const string Scopes_Profile = "profile";
         public const string Scopes_User_Read = "https://graph.microsoft.com/User.Read";
-        public const string TokenRefreshText = "Token refreshed.";
     }
 }

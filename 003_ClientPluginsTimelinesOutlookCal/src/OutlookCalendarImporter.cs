@@ -140,7 +140,7 @@ public static class OutlookCalendarImporter
 					object restrictedItems = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { arg });
 					// Find/FindNext walks the restricted collection. With recurrences included,
 					// the collection's count is not usable for indexing.
-					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, null);
+					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, new object[] { arg });
 					// Subject groups are created per calendar, so the same subject in two
 					// calendars produces two separate groups.
 					Dictionary<string, Group> categoryMappings = new Dictionary<string, Group>();
@@ -227,6 +227,7 @@ public static class OutlookCalendarImporter
 						Marshal.ReleaseComObject(appointment);
 						appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "FindNext", System.Reflection.BindingFlags.InvokeMethod, null);
 					}
+					Marshal.ReleaseComObject(restrictedItems);
 					Marshal.ReleaseComObject(items);
 					Marshal.ReleaseComObject(calendarFolder);
 				}

@@ -96,6 +96,7 @@ namespace Plugins.CustomTitle
 
         private void OnFileChanged(object sender, FileSystemEventArgs e)
         {
+            bool isWatchedFile = false;
             lock (lockObject)
             {
                 // A null watcher means Stop has run, so events still queued from the disposed
@@ -105,10 +106,13 @@ namespace Plugins.CustomTitle
                     // Names are compared ignoring case, matching how paths compare on Windows.
                     if (string.Compare(e.FullPath, watchedFilePath, StringComparison.CurrentCultureIgnoreCase) == 0)
                     {
-                        OnChanged();
+                        isWatchedFile = true;
                     }
                 }
             }
+            // Raised outside the lock: a handler may wait for a lock that a thread calling Stop holds.
+            if (isWatchedFile)
+                OnChanged();
         }
 
         private void OnFolderRenamed(object sender, RenamedEventArgs e)

@@ -43,7 +43,7 @@ public class FileExplorerRetriever : DocumentRetreiverBase
             var windows = shell.Windows();
 
             // The shell collection is indexed from zero. Only windows with the tracked handle,
-            // ToolBar3 set, a FullName file named Desktop and a non-empty location are kept.
+            // ToolBar3 set, a FullName file named explorer.exe and a non-empty location are kept.
             var windowInformations = Enumerable.Range(0, (int)windows.Count)
                 .Select(i =>
                 {
@@ -58,7 +58,7 @@ public class FileExplorerRetriever : DocumentRetreiverBase
                     };
                 })
                 .Where(window => window.HWND == application.WindowHandle && window.ToolBar3 &&
-                                 window.WindowName.EqualsIgnoringCase("Desktop")
+                                 window.WindowName.EqualsIgnoringCase("explorer.exe")
                                  && !string.IsNullOrEmpty(window.LocationUrl))
                 .ToArray();
 
@@ -82,10 +82,10 @@ public class FileExplorerRetriever : DocumentRetreiverBase
                 }
                 else
                 {
-                    // The title is compared with each window's FullName, and duplicates of one
+                    // The title is compared with each window's folder name, and duplicates of one
                     // folder collapse into one entry. If zero or several distinct paths remain,
                     // the raw window title becomes the document name.
-                    var uniqueDocuments = documents.Where(d => TitleEquals(d.FullPath))
+                    var uniqueDocuments = documents.Where(d => TitleEquals(System.IO.Path.GetFileName(d.Path)))
                         .DistinctBy(d => d.Path)
                         .ToArray();
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
@@ -98,6 +99,19 @@ public class CustomTitleTests
         for (var i = 0; i < 100 && document == null; i++, Thread.Sleep(50))
             document = retriever.GetDocument(Window("excel", "budget" + i + ".xlsx - Excel"));
         Assert.NotNull(document);
+
+        // A change that comes while a lookup holds the rules lets the retriever be disposed.
+        var rulesLock = typeof(CustomTitleRetreiver).GetField("syncLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(retriever);
+        var disposed = Task.Run(() =>
+        {
+            lock (rulesLock)
+            {
+                File.AppendAllText(rulesFile, Environment.NewLine + "paint\t(.+) - Paint");
+                Thread.Sleep(1000);
+                ((IDisposable)retriever).Dispose();
+            }
+        });
+        Assert.True(disposed.Wait(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]

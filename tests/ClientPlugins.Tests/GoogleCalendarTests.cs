@@ -1,4 +1,5 @@
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Util.Store;
 using Xunit;
@@ -75,6 +76,19 @@ public class GoogleCalendarTests
 
         Assert.Null(activities);
         Assert.IsType<Google.GoogleApiException>(error.GetBaseException());
+    }
+
+    [Fact]
+    public void TheWizardTellsItsViewWhenTheConnectionStatusShowsOrHides()
+    {
+        var wizard = (AddGoogleCalendarTimelineViewModel)TestHost.Start(TestHost.NewFolder()).Registry.WizardFactories[GoogleCalendarPlugin.TimelineTypeName]();
+        var changed = new List<string>();
+        wizard.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        wizard.ConnectionStatusVisible = true;
+        wizard.ConnectionStatusVisible = false;
+
+        Assert.Equal(2, changed.Count(name => name == nameof(wizard.ConnectionStatusVisible)));
     }
 
     [Fact]

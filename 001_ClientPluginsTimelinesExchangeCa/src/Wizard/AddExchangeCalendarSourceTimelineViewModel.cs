@@ -345,7 +345,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 timeline.SourceAddress = "";
 
-                var calendars = this.CalendarList.Where(a => a.IsChecked).ToArray();
+                var calendars = (this.CalendarList ?? new Office365CalendarViewModelItem[0]).Where(a => a.IsChecked).ToArray();
                 // Saving with no calendar ticked is refused. The flag lets CanMoveToNextPage tell
                 // this case apart from a connection error.
                 if (!calendars.Any())

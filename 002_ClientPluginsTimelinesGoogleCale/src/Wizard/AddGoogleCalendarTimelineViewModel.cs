@@ -67,6 +67,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					_ConnectionStatusVisible = value;
 					// Raises ConnectionSuccessful too because showing or hiding the status follows
 					// a check of the connection.
+					OnPropertyChanged("ConnectionStatusVisible");
 					OnPropertyChanged("IsStateCompleted");
 					OnPropertyChanged("ConnectionSuccessful");
 				}
@@ -87,8 +88,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				}
 				_Error = value;
 				// Every new error is shown to the user immediately, including the "no calendar
-				// selected" case.
-				ViewHelper.ShowError(WindowHost, _Error);
+				// selected" case; clearing the error shows nothing.
+				if (_Error != null)
+					ViewHelper.ShowError(WindowHost, _Error);
 				OnPropertyChanged("ConnectionSuccessful");
 			}
 		}
@@ -171,7 +173,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (!isNewTimeline)
 			{
 				Title = (string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["googleCalendarTitle"] : State.EditedTimeline.DisplayName);
-				await SetCalendarList();
+				try
+				{
+					await SetCalendarList();
+				}
+				catch (Exception error)
+				{
+					Error = error;
+				}
 			}
 			// Authorization only applies to new timelines; an edited timeline keeps its existing
 			// TimelineKey and credential.
@@ -184,6 +193,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				IsRefreshing = true;
 				ShowCancelButton = true;
 				_CancellationTokenSource = new CancellationTokenSource();
+				// An earlier attempt's error is cleared, so a successful retry counts as connected.
+				Error = null;
 				await CheckStatus(_CancellationTokenSource.Token);
 			}
 			catch (OperationCanceledException)
@@ -280,7 +291,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 			// Saving is refused when nothing is checked; the error and status are shown and the
 			// page stays open.
-			var selectedItems = CalendarList.Where(x => x.IsChecked).ToArray();
+			var selectedItems = (CalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
 			if (!selectedItems.Any())
 			{
 				// The message is a key, not user text.
