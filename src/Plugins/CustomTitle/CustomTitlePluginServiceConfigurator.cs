@@ -21,13 +21,13 @@ public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
 	public void ConfigureServices(IServiceCollection services)
 	{
 		var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
-		CustomTitleRetreiver customTitlesRetreiver = new(this.pluginContext.AssemblyDir, this.pluginContext.ContentDir, jumpListRecentFileRetriever);
+		CustomTitleRetreiver customTitleRetreiver = new(this.pluginContext.AssemblyDir, this.pluginContext.ContentDir, jumpListRecentFileRetriever);
 
 		// The plugin receives this same instance and switches it on or off, and that change
 		// reaches the title retriever that was given it above.
 		services.AddSingleton(jumpListRecentFileRetriever);
-		services.AddSingleton(customTitlesRetreiver);
+		services.AddSingleton(customTitleRetreiver);
 
-		services.AddSingleton<IDocumentRetreiver>(customTitlesRetreiver);
+		services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
 	}
 }

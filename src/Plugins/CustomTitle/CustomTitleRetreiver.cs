@@ -146,18 +146,18 @@ namespace Plugins.CustomTitle
                             if (this.jumpListRecentFileRetriever.IsEnabled)
                             {
                                 // ProcessId.Value throws when the process id is not set.
-                                var (str, flag) = this.jumpListRecentFileRetriever.GetRecentFilePathDocument(groupName, application.ProcessId.Value);
+                                var (recentFilePath, isFinal) = this.jumpListRecentFileRetriever.GetRecentFilePathDocument(groupName, application.ProcessId.Value);
                                 DocumentInfo documentInfo = new DocumentInfo()
                                 {
                                     DocumentGroupName = groupName,
-                                    DocumentName = str ?? docName,
+                                    DocumentName = recentFilePath ?? docName,
                                     DocumentType = "CT",
                                 };
-                                // A result is cached only when the retriever sets the flag. A
+                                // A result is cached only when the retriever's answer is final. A
                                 // missing path is cached too once the retry count for the jump
                                 // list is used up, so the jump list is not asked again and again
                                 // for a file it cannot find.
-                                if (flag && (str != null || this.cache.CheckJumpListFileRetryExceeded(true)))
+                                if (isFinal && (recentFilePath != null || this.cache.CheckJumpListFileRetryExceeded(true)))
                                     cache.Cache(application, documentInfo);
 
                                 return documentInfo;
@@ -186,16 +186,16 @@ namespace Plugins.CustomTitle
             // The count tells a title the pattern did not match apart from one that matched but
             // was replaced by empty text. With no match, Replace gives back the whole title
             // unchanged.
-            int num = 0;
+            int matchCount = 0;
             // Every match in the title is replaced and the text around the matches is kept. For
             // example, pattern "(\w+) - Word" with replacement "$1" on "a.docx - Word" gives
             // "a.docx".
             capturedText = Regex.Replace(windowTitle, regex, match =>
             {
-                ++num;
+                ++matchCount;
                 return match.Result(replacement);
             });
-            return num > 0;
+            return matchCount > 0;
         }
 
         public void Dispose()
@@ -260,13 +260,13 @@ namespace Plugins.CustomTitle
                         // pattern, group replacement, document replacement. A filter line always
                         // has at least two columns, so index 1 exists. A column that is missing or
                         // blank reads as null.
-                        string[] strArray = rule.Split(new[] { '\t' }, StringSplitOptions.None);
+                        string[] columns = rule.Split(new[] { '\t' }, StringSplitOptions.None);
                         LoadedRules loadedRules = new LoadedRules();
-                        loadedRules.ApplicationName = strArray[0].Trim();
-                        loadedRules.GroupRegex = strArray[1].Trim();
-                        loadedRules.DocumentTitleRegex = CustomTitleRetreiver.GetSafe(strArray, 2);
-                        loadedRules.GroupReplacement = CustomTitleRetreiver.GetSafe(strArray, 3);
-                        loadedRules.DocumentReplacement = CustomTitleRetreiver.GetSafe(strArray, 4);
+                        loadedRules.ApplicationName = columns[0].Trim();
+                        loadedRules.GroupRegex = columns[1].Trim();
+                        loadedRules.DocumentTitleRegex = CustomTitleRetreiver.GetSafe(columns, 2);
+                        loadedRules.GroupReplacement = CustomTitleRetreiver.GetSafe(columns, 3);
+                        loadedRules.DocumentReplacement = CustomTitleRetreiver.GetSafe(columns, 4);
 
                         return loadedRules;
                     }).ToArray<LoadedRules>();

@@ -20,20 +20,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalendarService;
-        private readonly IPE iPE;
+        private readonly IPE passwordProtection;
         private readonly GlobalAppSettings globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE passwordProtection,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
-            this.office365CalendarService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             this.credentials = credentials;
-            this.iPE = iIpe;
+            this.passwordProtection = passwordProtection;
             this.globalAppSettings = globalAppSettings;
         }
 
@@ -65,7 +65,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // newest end time comes first. Ties keep the importer's order because the sort is
                 // stable.
                 IEnumerable<Activity> activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, defaultGroup, defaultActivity,
-                    date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), office365CalendarService, iPE.Decrypt, dayStartShift).OrderByDescending(a => a.EndTime);
+                    date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), office365CalendarService, passwordProtection.Decrypt, dayStartShift).OrderByDescending(a => a.EndTime);
 
                 foreach (var activity in activities)
                     yield return activity;

@@ -20,20 +20,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalendarService;
-        private readonly IPE iPE;
+        private readonly IPE passwordProtection;
         private readonly GlobalAppSettings globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
 			ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE passwordProtection,
             GlobalAppSettings globalAppSettings)
 		{
 			this.timelineEntityFactory = timelineEntityFactory;
-            this.office365CalendarService= office365CalenderService;
+            this.office365CalendarService= office365CalendarService;
             this.credentials= credentials;
-            this.iPE= iIpe;
+            this.passwordProtection= passwordProtection;
             this.globalAppSettings= globalAppSettings;
 		}
 
@@ -81,10 +81,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                 if (exchangeCalendarTimeline.AccessToken != null)
                                     credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
 
-                                Activity[] activitiesdata = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, defaultGroup, defaultActivity,
-                                    fromLocalTime, toLocalTime, office365CalendarService, iPE.Decrypt, dayStartShift);
+                                Activity[] activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, defaultGroup, defaultActivity,
+                                    fromLocalTime, toLocalTime, office365CalendarService, passwordProtection.Decrypt, dayStartShift);
 
-                                onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [timeline] = new DayViewLoadResult(activitiesdata, Array.Empty<Folder>(), null) }, null);
+                                onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [timeline] = new DayViewLoadResult(activities, Array.Empty<Folder>(), null) }, null);
                             }
                             catch (Exception e)
                             {

@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup,
-        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService,
+        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         // Password credentials take precedence: when both property keys are present, the token
@@ -42,14 +42,14 @@ public static class ExchangeCalendarImporter
             // Both async calls are blocked on with .Result, so this method holds the calling
             // thread until the service responds, and any failure surfaces wrapped in an
             // AggregateException.
-            var @events = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1),
+            var events = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1),
                 to.AddDays(1), timeline).ToArrayAsync().Result;
 
-            var timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var timezone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             // An empty or null selected-calendar list puts all events into one shared group
             // instead of one group per calendar.
-            return GenerateActivities(getNewActivity, getNewGroup, @events, from, to, dayStartShift, timezone,
+            return GenerateActivities(getNewActivity, getNewGroup, events, from, to, dayStartShift, timezone,
                 timeline.SelectedCalendars.IsNullOrEmpty());
         }
 
@@ -75,10 +75,10 @@ public static class ExchangeCalendarImporter
             var calendarWithItems = exchangeCalendarItemsPerCalendar[j];
             var group = allCalendars ? getNewGroup().SetupForAllCalendars() : getNewGroup().SetupForCalendar(calendarWithItems.CalendarData.Name, calendarWithItems.CalendarData.Color);
 
-            var calendarItemType = calendarWithItems.Items;
-            for (var i = 0; i < calendarItemType.Length; i++)
+            var calendarItems = calendarWithItems.Items;
+            for (var i = 0; i < calendarItems.Length; i++)
             {
-                var exchangeCalendarItem = calendarItemType[i];
+                var exchangeCalendarItem = calendarItems[i];
                 // An all-day event is kept only when its start equals the shifted start of the
                 // requested day, so multi-day all-day events appear only on their first day.
                 if (exchangeCalendarItem.IsAllDay &&

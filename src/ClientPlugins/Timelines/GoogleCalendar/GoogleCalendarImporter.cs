@@ -20,19 +20,19 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
     public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
     {
         // Blocks on Result, so a failed fetch throws an AggregateException to the caller.
-        var events = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(a =>
+        var events = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendar =>
         {
-            var result = createGroup();
-            result.SourceId = a.Id;
+            var group = createGroup();
+            group.SourceId = calendar.Id;
 
             // Read once per calendar so the all-day check uses the current day start shift.
             var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-            result.DisplayName = a.Title;
-            result.Color = a.Color;
-            result.DisplayKey = result.DisplayName;
+            group.DisplayName = calendar.Title;
+            group.Color = calendar.Color;
+            group.DisplayKey = group.DisplayName;
 
-            return a.CalendarEvents.Where(a =>
+            return calendar.CalendarEvents.Where(a =>
             {
                 // Timed events always pass; they are clipped to the range later.
                 if (!a.IsAllDay)
@@ -58,7 +58,7 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
             {
                 var createdActivity = createActivity();
                 // Prefixing with the group id keeps ids distinct when calendars share an event id.
-                createdActivity.SourceId = $"{result.GroupId}-{a.Id}";
+                createdActivity.SourceId = $"{group.GroupId}-{a.Id}";
                 createdActivity.DisplayName = a.Summary + (string.IsNullOrEmpty(a.Location) ? "" : $" ({a.Location})");
                 if (!a.IsAllDay)
                 {
@@ -75,7 +75,7 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                     createdActivity.IsActive = false;
                 }
 
-                createdActivity.Group = result;
+                createdActivity.Group = group;
 
                 createdActivity.TooltipDescription =
                     createdActivity.DisplayName.GetPluginTooltipDescription(a.Description);

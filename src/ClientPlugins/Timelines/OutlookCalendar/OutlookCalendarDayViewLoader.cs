@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(ex);
                     // Reached only if enumerating the keys throws, or a callback call itself
                     // throws; every timeline is then reported with a null result.
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(_ => _, _ => null as DayViewLoadResult)!, ex);
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(timeline => timeline, _ => null as DayViewLoadResult)!, ex);
                 }
             });
         }

@@ -68,7 +68,7 @@ public static class OutlookCalendarImporter
 				outlookApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 			}
 			object session = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
-			List<Activity> list = new List<Activity>();
+			List<Activity> activities = new List<Activity>();
 			OutlookGroups outlookGroups = new OutlookGroups();
 			object mapiNamespace = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
 			// Failing to read the category list is not fatal. With no category groups, GetGroup
@@ -81,14 +81,14 @@ public static class OutlookCalendarImporter
 				{
 					while (enumerator.MoveNext())
 					{
-						object current = enumerator.Current;
+						object category = enumerator.Current;
 						Group group = getNewGroup();
-						group.DisplayName = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(current, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
+						group.DisplayName = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(category, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
 						group.DisplayKey = group.DisplayName;
 						// A category color outside 0 to 25 throws ArgumentOutOfRangeException.
 						// That is not a COMException, so it is not caught below and aborts the
 						// whole import.
-						group.Color = OutlookGroups.MapOutlookColorToColor((int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(current, "Color", System.Reflection.BindingFlags.GetProperty));
+						group.Color = OutlookGroups.MapOutlookColorToColor((int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(category, "Color", System.Reflection.BindingFlags.GetProperty));
 						group.SourceId = group.DisplayName;
 						outlookGroups.Add(group);
 					}
@@ -105,29 +105,29 @@ public static class OutlookCalendarImporter
 			catch (COMException)
 			{
 			}
-			string arg = "[Start] <= '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] >= '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
+			string filter = "[Start] <= '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] >= '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
 			using (List<OutlookCalendar>.Enumerator enumerator2 = outlookCalendars.GetEnumerator())
 			{
 				while (enumerator2.MoveNext())
 				{
-					OutlookCalendar account = enumerator2.Current;
+					OutlookCalendar calendar = enumerator2.Current;
 					object calendarFolder;
 					// A calendar without an id means the user's default calendar folder, and its
 					// group then gets a null SourceId.
-					if (account.OutlookCalendarId == null)
+					if (calendar.OutlookCalendarId == null)
 					{
 						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(mapiNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, new object[] { OlFolderCalendar });
 					}
 					else
 					{
-						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { account.OutlookCalendarId });
+						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { calendar.OutlookCalendarId });
 					}
 					object items = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(calendarFolder, "Items", System.Reflection.BindingFlags.InvokeMethod, null);
 					Group calendarGroup = getNewGroup();
-					calendarGroup.DisplayName = account.Name;
+					calendarGroup.DisplayName = calendar.Name;
 					calendarGroup.DisplayKey = calendarGroup.DisplayName;
-					calendarGroup.SourceId = account.OutlookCalendarId;
-					calendarGroup.Color = account.Color;
+					calendarGroup.SourceId = calendar.OutlookCalendarId;
+					calendarGroup.Color = calendar.Color;
 					// Each calendar's own group becomes the fallback for appointments whose
 					// category has no matching group. It replaces the previous calendar's
 					// fallback.
@@ -137,13 +137,13 @@ public static class OutlookCalendarImporter
 					// this order and come before Restrict.
 					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
 					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, new object[] { true });
-					object restrictedItems = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { arg });
+					object restrictedItems = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { filter });
 					// Find/FindNext walks the restricted collection. With recurrences included,
 					// the collection's count is not usable for indexing.
-					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, new object[] { arg });
+					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, new object[] { filter });
 					// Subject groups are created per calendar, so the same subject in two
 					// calendars produces two separate groups.
-					Dictionary<string, Group> categoryMappings = new Dictionary<string, Group>();
+					Dictionary<string, Group> subjectGroups = new Dictionary<string, Group>();
 					while (appointment != null)
 					{
 						DateTime start = (DateTime)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Start", System.Reflection.BindingFlags.GetProperty, null);
@@ -158,7 +158,7 @@ public static class OutlookCalendarImporter
 							string subject = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Subject", System.Reflection.BindingFlags.GetProperty, null).ToString();
 							string location = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Location", System.Reflection.BindingFlags.GetProperty, null).ToString();
 							string entryId = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "EntryID", System.Reflection.BindingFlags.GetProperty, null).ToString();
-							string text = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string body = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
 							Activity activity = getNewActivity();
 							activity.SourceId = entryId;
 							activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : (", " + location));
@@ -172,30 +172,30 @@ public static class OutlookCalendarImporter
 								string groupName = subject;
 								// Subjects are grouped case-insensitively. The casing seen first
 								// becomes the group's display name and source id.
-								if (!categoryMappings.ContainsKey(groupName.ToLower()))
+								if (!subjectGroups.ContainsKey(groupName.ToLower()))
 								{
 									Group subjectGroup = getNewGroup();
 									subjectGroup.DisplayName = groupName;
 									subjectGroup.DisplayKey = subjectGroup.DisplayName;
 									subjectGroup.Color = RandomColorGenerator.GetRandomColor(groupName);
 									subjectGroup.SourceId = groupName;
-									categoryMappings.Add(groupName.ToLower(), subjectGroup);
+									subjectGroups.Add(groupName.ToLower(), subjectGroup);
 								}
-								activity.Group = categoryMappings[groupName.ToLower()];
+								activity.Group = subjectGroups[groupName.ToLower()];
 							}
 							string pluginDescription;
 							// With both parts present the text reads "Location: Room 1", a
 							// newline, then the body. With only a body, the body alone is used.
 							// With neither, it is empty.
-							if (!string.IsNullOrEmpty(location) || !string.IsNullOrEmpty(text))
+							if (!string.IsNullOrEmpty(location) || !string.IsNullOrEmpty(body))
 							{
 								if (!string.IsNullOrEmpty(location))
 								{
-									pluginDescription = !string.IsNullOrEmpty(text) ? "Location: " + location + Environment.NewLine + text : "Location: " + location;
+									pluginDescription = !string.IsNullOrEmpty(body) ? "Location: " + location + Environment.NewLine + body : "Location: " + location;
 								}
 								else
 								{
-									pluginDescription = text;
+									pluginDescription = body;
 								}
 							}
 							else
@@ -220,7 +220,7 @@ public static class OutlookCalendarImporter
 								activity.StartTime = ((from > start) ? from : start);
 								activity.EndTime = ((to < end) ? to : end);
 							}
-							list.Add(activity);
+							activities.Add(activity);
 						}
 						// Each appointment is released before fetching the next one, so at most
 						// one item is held at a time however long the calendar is.
@@ -234,7 +234,7 @@ public static class OutlookCalendarImporter
 			}
 			Marshal.ReleaseComObject(mapiNamespace);
 			Marshal.ReleaseComObject(session);
-			return list.ToArray();
+			return activities.ToArray();
 		}
 		finally
 		{

@@ -212,12 +212,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             _timelineFactory = timelineFactory;
             _office365Credentials = credentials;
             _office365Authentication = authentication;
-            _office365CalendarService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
 
             Name = Translation.Current[ExchangeCalendarTranslations.AddExchangeCalendarTimelineWizardTitle];
             Title = Translation.Current[ExchangeCalendarTranslations.AddExchangeCalendarTimelineWizardTitle];
@@ -424,7 +424,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        private bool TestConnectionCommandCanExecute()
+        private bool EnableTestConnectionCommand()
         {
             return this.TestConnectionCommand.CanExecute = true;
         }
@@ -457,7 +457,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ApplicationLog.WriteError(e);
                 // Re-enables the test button after a failure, including the automatic test when
                 // editing.
-                Application.Current.Dispatcher.Invoke(TestConnectionCommandCanExecute);
+                Application.Current.Dispatcher.Invoke(EnableTestConnectionCommand);
                 IsAuthSuccess = false;
                 ConnectionStatusVisible = true;
                 // Hides the list so calendars from an earlier success are not shown with a failed
