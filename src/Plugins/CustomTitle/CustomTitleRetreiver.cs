@@ -282,8 +282,7 @@ namespace Plugins.CustomTitle
         {
             if (strParts.Length > index)
             {
-                string s = strParts[index];
-                var text = s == null ? null : s.Trim();
+                var text = strParts[index]?.Trim();
                 if (text != null && !string.IsNullOrEmpty(text))
                     return text;
             }

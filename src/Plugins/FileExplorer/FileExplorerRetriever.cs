@@ -66,7 +66,7 @@ public class FileExplorerRetriever : DocumentRetreiverBase
             // finally block still releases the shell.
             var documents =
                 windowInformations.Select(window =>
-                    new { FullPath = (string)window.FullPath, Path = $"{new Uri(window.LocationUrl).LocalPath}" })
+                    new { FullPath = window.FullPath, Path = $"{new Uri(window.LocationUrl).LocalPath}" })
                     .ToArray();
             if (documents.Length == 1)
             {

@@ -104,7 +104,7 @@ public static class ExchangeCalendarImporter
                                            : "") +
                                        (exchangeCalendarItem.Categories != null &&
                                         exchangeCalendarItem.Categories.Count > 0
-                                           ? $", category: {string.Join<object>(", ", exchangeCalendarItem.Categories)}"
+                                           ? $", category: {string.Join(", ", exchangeCalendarItem.Categories)}"
                                            : "");
 
                 var detailsDescription = exchangeCalendarItem.Subject;
@@ -139,7 +139,7 @@ public static class ExchangeCalendarImporter
     private static Group SetupForAllCalendars(this Group group)
     {
         group.DisplayName = "Exchange";
-        group.Color = ColorHelper.RgbValuesToColor(0x22, 0x76, 0xd4);
+        group.Color = Office365DefaultCalendarColor.Get();
         group.SourceId = "Exchange";
         group.DisplayKey = group.DisplayName;
         return group;
@@ -152,7 +152,7 @@ public static class ExchangeCalendarImporter
         // Calendars without a colour fall back to the same blue as the shared group.
         group.Color = color is not null
             ? ColorHelper.ToRgb(color)
-            : ColorHelper.RgbValuesToColor(0x22, 0x76, 0xd4);
+            : Office365DefaultCalendarColor.Get();
         // The calendar name doubles as SourceId, so two calendars with the same name produce
         // groups with the same SourceId.
         group.SourceId = name;
@@ -167,7 +167,7 @@ public static class ExchangeCalendarImporter
     {
         var activities = new List<Activity>();
         var group = getNewGroup();
-        group.Color = ColorHelper.RgbValuesToColor(0x22, 0x76, 0xd4);
+        group.Color = Office365DefaultCalendarColor.Get();
         group.SourceId = "Exchange";
         group.DisplayKey = group.DisplayName = "Exchange";
 
@@ -196,8 +196,7 @@ public static class ExchangeCalendarImporter
                                        ? $", category: {string.Join(", ", exchangeCalendarItem.Categories)}"
                                        : "");
 
-            string detailsDescription;
-            detailsDescription = exchangeCalendarItem.Subject;
+            var detailsDescription = exchangeCalendarItem.Subject;
 
             activity.Group = group;
             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(detailsDescription);

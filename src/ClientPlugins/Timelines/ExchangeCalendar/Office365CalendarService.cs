@@ -84,9 +84,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await ConnectAsync(timeline).ConfigureAwait(false);
 
-            var response = await _dataAccessApi.GetCalendarTimeZoneSetting(_credentials.AccessToken).ConfigureAwait(false);
-
-            return response;
+            return await _dataAccessApi.GetCalendarTimeZoneSetting(_credentials.AccessToken).ConfigureAwait(false);
         }
 
         /// <summary>

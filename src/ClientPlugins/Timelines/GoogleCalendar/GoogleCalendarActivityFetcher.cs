@@ -59,8 +59,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     () => timelineEntityFactory.Create<Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    date.AsStartDateTime((TimeSpan)dayStartShift),
-                    date.AsEndDateTime((TimeSpan)dayStartShift));
+                    date.AsStartDateTime(dayStartShift),
+                    date.AsEndDateTime(dayStartShift));
 
                 // Sorting is per day only. Activities stay grouped by day, newest day first, and
                 // within a day the latest-ending activity comes first.

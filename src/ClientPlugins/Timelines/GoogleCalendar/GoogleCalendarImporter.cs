@@ -20,7 +20,7 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
     public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
     {
         // Blocks on Result, so a failed fetch throws an AggregateException to the caller.
-        var events = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendar =>
+        return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendar =>
         {
             var group = createGroup();
             group.SourceId = calendar.Id;
@@ -38,22 +38,18 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                 if (!a.IsAllDay)
                     return true;
 
-                // All-day events are shown only when they cover the day view's time range
-                var startTime = a.StartTime;
-
+                // All-day events are shown only when they cover the day view's time range.
                 // An all-day event that starts after the shifted start of the view's first day is
                 // dropped.
-                if (DateTimeHelper.FromUnshiftedDateTime(startTime.DateTime) >
-                    from.AsStartDate((TimeSpan)dayStartShift))
+                if (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) >
+                    from.AsStartDate(dayStartShift))
                 {
                     return false;
                 }
 
-                var endTime = a.EndTime;
-
                 // Kept only if it also reaches at least the shifted start of the last day, so it
                 // covers the whole range.
-                return DateTimeHelper.FromUnshiftedDateTime(endTime.DateTime) >= to.AsStartDate((TimeSpan)dayStartShift);
+                return DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >= to.AsStartDate(dayStartShift);
             }).Select(a =>
             {
                 var createdActivity = createActivity();
@@ -85,7 +81,5 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                 return createdActivity;
             });
         }).ToArray();
-
-        return events;
     }
 }

@@ -45,9 +45,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // Absent means never set: defaults to true and stores it, so the default is
                     // saved with the timeline.
-                    var result = true;
-                    UseCategories = result;
-                    return result;
+                    UseCategories = true;
+                    return true;
                 }
 
 

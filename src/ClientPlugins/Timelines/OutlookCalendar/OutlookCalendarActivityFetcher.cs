@@ -51,9 +51,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                                                                 outlookCalendarTimeline.UseCategories,
                                                                                 () => this.timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                                                                                 () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                                                                                day.AsStartDateTime((TimeSpan)dayStartShift),
-                                                                                day.AsEndDateTime((TimeSpan)dayStartShift),
-                                                                                (TimeSpan)dayStartShift);
+                                                                                day.AsStartDateTime(dayStartShift),
+                                                                                day.AsEndDateTime(dayStartShift),
+                                                                                dayStartShift);
                 // Ordering within a day by end time descending, together with the descending day
                 // loop, keeps the whole sequence newest first.
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))

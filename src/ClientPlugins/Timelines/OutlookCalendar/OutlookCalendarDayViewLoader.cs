@@ -58,7 +58,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                                                                   () => this.timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                                                                   fromLocalTime,
                                                                                   toLocalTime,
-                                                                                  (TimeSpan)dayStartShift);
+                                                                                  dayStartShift);
                             // The callback fires once per timeline with a single-entry dictionary
                             // rather than once for the whole batch, and no groups are passed.
                             onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [timeline] = new(activities, [], null) }, null);

@@ -298,8 +298,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 return ((ExchangeCalendarTimeline)this.State.EditedTimeline).Color;
             }
             // New timelines start with this green. Edited ones keep their saved color.
-            var requestColor = ColorHelper.RgbValuesToColor(0x32, 0xa8, 0x52);
-            return requestColor;
+            return ColorHelper.RgbValuesToColor(0x32, 0xa8, 0x52);
         }
 
         private bool CreateOrUpdateTimeline()

@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				if (!(_Title != value))
+				if (_Title == value)
 				{
 					return;
 				}
@@ -135,7 +135,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			set
 			{
-				if (!(_ConnectionErrorHelpTopic != value))
+				if (_ConnectionErrorHelpTopic == value)
 				{
 					return;
 				}
@@ -232,14 +232,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			if (State.EditedTimeline == null)
 			{
-				GoogleCalendarListItem[] calendarList = await _googleCalendarService.GetCalendarList(_tempUniqueToken);
-				CalendarList = calendarList;
+				CalendarList = await _googleCalendarService.GetCalendarList(_tempUniqueToken);
 			}
 			else
 			{
 				GoogleCalendarTimeline googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
-				GoogleCalendarListItem[] calendarList = await _googleCalendarService.GetCalendarList(googleCalendarTimeline.TimelineKey);
-				CalendarList = calendarList;
+				CalendarList = await _googleCalendarService.GetCalendarList(googleCalendarTimeline.TimelineKey);
 				// Only calendars already saved on the timeline are pre-checked; ids no longer
 				// returned by the service are simply ignored.
 				if (googleCalendarTimeline.CalendarsToShow != null)
