@@ -212,7 +212,7 @@ namespace Plugins.CustomTitle
                 // raising Changed.
                 this.StopFileWatcherSafe();
                 this.fileWatcher = new CustomTitleFileWatcher(this.LocalRulesFilePath);
-                this.fileWatcher.Changed += new EventHandler(this.FileWatcher_Changed);
+                this.fileWatcher.Changed += this.FileWatcher_Changed;
                 this.fileWatcher.Start();
             }
             catch (Exception ex)
@@ -225,7 +225,7 @@ namespace Plugins.CustomTitle
         {
             if (this.fileWatcher == null)
                 return;
-            this.fileWatcher.Changed -= new EventHandler(this.FileWatcher_Changed);
+            this.fileWatcher.Changed -= this.FileWatcher_Changed;
             this.fileWatcher.Stop();
             this.fileWatcher = null;
         }
@@ -269,7 +269,7 @@ namespace Plugins.CustomTitle
                         loadedRules.DocumentReplacement = CustomTitleRetreiver.GetSafe(columns, 4);
 
                         return loadedRules;
-                    }).ToArray<LoadedRules>();
+                    }).ToArray();
             }
             catch (Exception ex)
             {

@@ -37,15 +37,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Authentication, credentials and the data services are singletons, so the token cache
             // bytes held by Office365Authentication and the stored credentials are shared by every
             // timeline and caller in the process.
-            ServiceCollectionServiceExtensions.AddSingleton<Office365Authentication>(services);
-            ServiceCollectionServiceExtensions.AddSingleton<Office365Credentials>(services);
-            ServiceCollectionServiceExtensions.AddSingleton<ExchangeCalendarDayViewLoader>(services);
-            ServiceCollectionServiceExtensions.AddSingleton<ExchangeCalendarActivityFetcher>(services);
+            services.AddSingleton<Office365Authentication>();
+            services.AddSingleton<Office365Credentials>();
+            services.AddSingleton<ExchangeCalendarDayViewLoader>();
+            services.AddSingleton<ExchangeCalendarActivityFetcher>();
             // Transient so each opening of the add-source wizard gets a fresh view model instead
             // of one carrying state left from a previous run.
-            ServiceCollectionServiceExtensions.AddTransient<Wizard.AddExchangeCalendarSourceTimelineViewModel>(services);
-            ServiceCollectionServiceExtensions.AddSingleton<DataAccessApi>(services);
-            ServiceCollectionServiceExtensions.AddSingleton<Office365CalendarService>(services);
+            services.AddTransient<Wizard.AddExchangeCalendarSourceTimelineViewModel>();
+            services.AddSingleton<DataAccessApi>();
+            services.AddSingleton<Office365CalendarService>();
         }
     }
 }

@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // Multi-organization work accounts only; the redirect to localhost lets the
             // interactive browser sign-in return to this process.
-            var pca = Microsoft.Identity.Client.PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithAuthority(AadAuthorityAudience.AzureAdMultipleOrgs, true).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
+            var pca = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithAuthority(AadAuthorityAudience.AzureAdMultipleOrgs, true).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
             // Registered before acquiring so the cache produced by the new sign-in is captured
             // into _serializedTokenCache before credentials are saved.
             pca.UserTokenCache.SetAfterAccess(OnTokenCacheAfterAccess);

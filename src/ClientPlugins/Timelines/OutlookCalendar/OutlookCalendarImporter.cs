@@ -202,8 +202,8 @@ public static class OutlookCalendarImporter
 							{
 								pluginDescription = "";
 							}
-							activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, pluginDescription);
-							activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, pluginDescription);
+							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(pluginDescription);
+							activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(pluginDescription);
 							if (isAllDayEvent)
 							{
 								// An all-day event covers the whole requested range and is stored

@@ -119,7 +119,7 @@ public class OutlookGroups : List<Group>
             return this.DefaultGroup;
         }
         string trimmedFirstCategory = categories.Split(',').First().Trim();
-        Group group = this.FirstOrDefault((Group groupFromList) => groupFromList.DisplayName == trimmedFirstCategory);
+        Group group = this.FirstOrDefault(groupFromList => groupFromList.DisplayName == trimmedFirstCategory);
         if (group == null)
         {
             group = this.DefaultGroup;

@@ -242,7 +242,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				// returned by the service are simply ignored.
 				if (googleCalendarTimeline.CalendarsToShow != null)
 				{
-					CalendarList.Each(delegate(GoogleCalendarListItem x)
+					CalendarList.Each(x =>
 					{
 						if (googleCalendarTimeline.CalendarsToShow.Contains(x.Id))
 						{
