@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Win32.COM;
@@ -26,7 +27,7 @@ public static class OutlookCalendarImporter
 	/// Late-bound call by member name, so no Outlook interop assembly is referenced at compile
 	/// time.
 	/// </summary>
-	private static object InvokeOutlookPropertyOrMethod(object comObj, string name, System.Reflection.BindingFlags flags, params object[] parameters)
+	private static object InvokeOutlookPropertyOrMethod(object comObj, string name, BindingFlags flags, params object[] parameters)
 	{
 		return comObj.GetType().InvokeMember(name, flags, null, comObj, parameters);
 	}
@@ -67,15 +68,15 @@ public static class OutlookCalendarImporter
 				// instead.
 				outlookApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 			}
-			object session = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
+			object session = InvokeOutlookPropertyOrMethod(outlookApp, "Session", BindingFlags.GetProperty);
 			List<Activity> activities = new List<Activity>();
 			OutlookGroups outlookGroups = new OutlookGroups();
-			object mapiNamespace = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+			object mapiNamespace = InvokeOutlookPropertyOrMethod(outlookApp, "GetNamespace", BindingFlags.InvokeMethod, new object[] { "MAPI" });
 			// Failing to read the category list is not fatal. With no category groups, GetGroup
 			// returns the calendar's default group for every appointment.
 			try
 			{
-				System.Collections.IEnumerable outlookCategories = (System.Collections.IEnumerable)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(mapiNamespace, "Categories", System.Reflection.BindingFlags.GetProperty);
+				System.Collections.IEnumerable outlookCategories = (System.Collections.IEnumerable)InvokeOutlookPropertyOrMethod(mapiNamespace, "Categories", BindingFlags.GetProperty);
 				System.Collections.IEnumerator enumerator = outlookCategories.GetEnumerator();
 				try
 				{
@@ -83,12 +84,12 @@ public static class OutlookCalendarImporter
 					{
 						object category = enumerator.Current;
 						Group group = getNewGroup();
-						group.DisplayName = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(category, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
+						group.DisplayName = InvokeOutlookPropertyOrMethod(category, "Name", BindingFlags.GetProperty).ToString();
 						group.DisplayKey = group.DisplayName;
 						// A category color outside 0 to 25 throws ArgumentOutOfRangeException.
 						// That is not a COMException, so it is not caught below and aborts the
 						// whole import.
-						group.Color = OutlookGroups.MapOutlookColorToColor((int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(category, "Color", System.Reflection.BindingFlags.GetProperty));
+						group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeOutlookPropertyOrMethod(category, "Color", BindingFlags.GetProperty));
 						group.SourceId = group.DisplayName;
 						outlookGroups.Add(group);
 					}
@@ -116,13 +117,13 @@ public static class OutlookCalendarImporter
 					// group then gets a null SourceId.
 					if (calendar.OutlookCalendarId == null)
 					{
-						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(mapiNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, new object[] { OlFolderCalendar });
+						calendarFolder = InvokeOutlookPropertyOrMethod(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, new object[] { OlFolderCalendar });
 					}
 					else
 					{
-						calendarFolder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { calendar.OutlookCalendarId });
+						calendarFolder = InvokeOutlookPropertyOrMethod(session, "GetFolderFromID", BindingFlags.InvokeMethod, new object[] { calendar.OutlookCalendarId });
 					}
-					object items = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(calendarFolder, "Items", System.Reflection.BindingFlags.InvokeMethod, null);
+					object items = InvokeOutlookPropertyOrMethod(calendarFolder, "Items", BindingFlags.InvokeMethod, null);
 					Group calendarGroup = getNewGroup();
 					calendarGroup.DisplayName = calendar.Name;
 					calendarGroup.DisplayKey = calendarGroup.DisplayName;
@@ -135,34 +136,34 @@ public static class OutlookCalendarImporter
 					// Outlook expands recurring appointments only when the collection is sorted by
 					// [Start] before IncludeRecurrences is set, so these two calls must stay in
 					// this order and come before Restrict.
-					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
-					OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, new object[] { true });
-					object restrictedItems = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(items, "Restrict", System.Reflection.BindingFlags.InvokeMethod, new object[] { filter });
+					InvokeOutlookPropertyOrMethod(items, "Sort", BindingFlags.InvokeMethod, new object[] { "[Start]", false });
+					InvokeOutlookPropertyOrMethod(items, "IncludeRecurrences", BindingFlags.SetProperty, new object[] { true });
+					object restrictedItems = InvokeOutlookPropertyOrMethod(items, "Restrict", BindingFlags.InvokeMethod, new object[] { filter });
 					// Find/FindNext walks the restricted collection. With recurrences included,
 					// the collection's count is not usable for indexing.
-					object appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "Find", System.Reflection.BindingFlags.InvokeMethod, new object[] { filter });
+					object appointment = InvokeOutlookPropertyOrMethod(restrictedItems, "Find", BindingFlags.InvokeMethod, new object[] { filter });
 					// Subject groups are created per calendar, so the same subject in two
 					// calendars produces two separate groups.
 					Dictionary<string, Group> subjectGroups = new Dictionary<string, Group>();
 					while (appointment != null)
 					{
-						DateTime start = (DateTime)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Start", System.Reflection.BindingFlags.GetProperty, null);
-						DateTime end = (DateTime)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "End", System.Reflection.BindingFlags.GetProperty, null);
-						bool isAllDayEvent = (bool)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "AllDayEvent", System.Reflection.BindingFlags.GetProperty, null);
+						DateTime start = (DateTime)InvokeOutlookPropertyOrMethod(appointment, "Start", BindingFlags.GetProperty, null);
+						DateTime end = (DateTime)InvokeOutlookPropertyOrMethod(appointment, "End", BindingFlags.GetProperty, null);
+						bool isAllDayEvent = (bool)InvokeOutlookPropertyOrMethod(appointment, "AllDayEvent", BindingFlags.GetProperty, null);
 						// Timed appointments must overlap the requested range and have a positive
 						// length. All-day events are checked by their day start against the
 						// shifted start of the range instead.
 						if ((!isAllDayEvent && start <= to && end >= from && start < end)
 							|| (isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
 						{
-							string subject = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Subject", System.Reflection.BindingFlags.GetProperty, null).ToString();
-							string location = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Location", System.Reflection.BindingFlags.GetProperty, null).ToString();
-							string entryId = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "EntryID", System.Reflection.BindingFlags.GetProperty, null).ToString();
-							string body = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Body", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string subject = InvokeOutlookPropertyOrMethod(appointment, "Subject", BindingFlags.GetProperty, null).ToString();
+							string location = InvokeOutlookPropertyOrMethod(appointment, "Location", BindingFlags.GetProperty, null).ToString();
+							string entryId = InvokeOutlookPropertyOrMethod(appointment, "EntryID", BindingFlags.GetProperty, null).ToString();
+							string body = InvokeOutlookPropertyOrMethod(appointment, "Body", BindingFlags.GetProperty, null).ToString();
 							Activity activity = getNewActivity();
 							activity.SourceId = entryId;
 							activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : (", " + location));
-							string categories = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(appointment, "Categories", System.Reflection.BindingFlags.GetProperty, null).ToString();
+							string categories = InvokeOutlookPropertyOrMethod(appointment, "Categories", BindingFlags.GetProperty, null).ToString();
 							if (useCategories)
 							{
 								activity.Group = outlookGroups.GetGroup(categories);
@@ -225,7 +226,7 @@ public static class OutlookCalendarImporter
 						// Each appointment is released before fetching the next one, so at most
 						// one item is held at a time however long the calendar is.
 						Marshal.ReleaseComObject(appointment);
-						appointment = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(restrictedItems, "FindNext", System.Reflection.BindingFlags.InvokeMethod, null);
+						appointment = InvokeOutlookPropertyOrMethod(restrictedItems, "FindNext", BindingFlags.InvokeMethod, null);
 					}
 					Marshal.ReleaseComObject(restrictedItems);
 					Marshal.ReleaseComObject(items);
@@ -260,10 +261,10 @@ public static class OutlookCalendarImporter
 				throw new InvalidOperationException("Type from progID 'Outlook.Application' returned null");
 			}
 			outlookApp = Activator.CreateInstance(typeFromProgID);
-			object session = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
-			object folders = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(session, "Folders", System.Reflection.BindingFlags.GetProperty);
+			object session = InvokeOutlookPropertyOrMethod(outlookApp, "Session", BindingFlags.GetProperty);
+			object folders = InvokeOutlookPropertyOrMethod(session, "Folders", BindingFlags.GetProperty);
 			List<OutlookCalendarFolder> outlookCalendars = new List<OutlookCalendarFolder>();
-			OutlookCalendarImporter.GetAllFolders(outlookCalendars, "", folders, 0);
+			GetAllFolders(outlookCalendars, "", folders, 0);
 			Marshal.ReleaseComObject(session);
 			Marshal.ReleaseComObject(folders);
 			return outlookCalendars;
@@ -283,31 +284,31 @@ public static class OutlookCalendarImporter
 	/// </summary>
 	private static void GetAllFolders(List<OutlookCalendarFolder> outlookCalendars, string previousNamespace, object folders, int fromDepth)
 	{
-		object folder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folders, "GetFirst", System.Reflection.BindingFlags.InvokeMethod, null);
+		object folder = InvokeOutlookPropertyOrMethod(folders, "GetFirst", BindingFlags.InvokeMethod, null);
 		while (folder != null)
 		{
 			try
 			{
-				int itemType = (int)OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "DefaultItemType", System.Reflection.BindingFlags.GetProperty);
-				object name = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "Name", System.Reflection.BindingFlags.GetProperty);
+				int itemType = (int)InvokeOutlookPropertyOrMethod(folder, "DefaultItemType", BindingFlags.GetProperty);
+				object name = InvokeOutlookPropertyOrMethod(folder, "Name", BindingFlags.GetProperty);
 				// A DefaultItemType of 1 is Outlook's appointment item type, which marks a
 				// calendar folder.
 				if (itemType == 1)
 				{
-					object entryId = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "EntryID", System.Reflection.BindingFlags.GetProperty);
+					object entryId = InvokeOutlookPropertyOrMethod(folder, "EntryID", BindingFlags.GetProperty);
 					outlookCalendars.Add(new OutlookCalendarFolder
 					{
 						Name = (string.IsNullOrEmpty(previousNamespace) ? name.ToString() : (previousNamespace + "." + name)),
 						Id = entryId.ToString()
 					});
 				}
-				object subFolders = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folder, "Folders", System.Reflection.BindingFlags.GetProperty);
+				object subFolders = InvokeOutlookPropertyOrMethod(folder, "Folders", BindingFlags.GetProperty);
 				// Calendar folders are always searched for sub-calendars. Other folders are
 				// descended into only at depths 0 and 1, which covers the stores and their
 				// top-level folders without walking every mail folder.
 				if (itemType == 1 || fromDepth <= 1)
 				{
-					OutlookCalendarImporter.GetAllFolders(outlookCalendars, string.IsNullOrEmpty(previousNamespace) ? name.ToString() : (previousNamespace + "." + name), subFolders, fromDepth + 1);
+					GetAllFolders(outlookCalendars, string.IsNullOrEmpty(previousNamespace) ? name.ToString() : (previousNamespace + "." + name), subFolders, fromDepth + 1);
 				}
 				Marshal.ReleaseComObject(subFolders);
 			}
@@ -320,7 +321,7 @@ public static class OutlookCalendarImporter
 				Marshal.ReleaseComObject(folder);
 				// Advancing in finally keeps the loop moving after a failed folder. Otherwise the
 				// same folder would be retried forever.
-				folder = OutlookCalendarImporter.InvokeOutlookPropertyOrMethod(folders, "GetNext", System.Reflection.BindingFlags.InvokeMethod, null);
+				folder = InvokeOutlookPropertyOrMethod(folders, "GetNext", BindingFlags.InvokeMethod, null);
 			}
 		}
 	}
