@@ -4,7 +4,7 @@ using System.Reflection;
 
 /// <summary>
 /// Reads the hidden resource arrays the same way StringTable reads its hidden strings: a manifest
-/// resource, named through StringTable's key, run through v.ep and read as 32-bit integers.
+/// resource, named through StringTable's key, run through HiddenResourceStream.Prepare and read as 32-bit integers.
 /// </summary>
 internal static class ResourceArrays
 {
@@ -12,7 +12,7 @@ internal static class ResourceArrays
 
     static List<int> Load()
     {
-        Stream stream = v.ep(Assembly.GetExecutingAssembly().GetManifestResourceStream(StringTable.XorCharacters(1)));
+        Stream stream = HiddenResourceStream.Prepare(Assembly.GetExecutingAssembly().GetManifestResourceStream(StringTable.XorCharacters(1)));
         var result = new List<int>();
         using (BinaryReader binaryReader = new BinaryReader(stream))
         {

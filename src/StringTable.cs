@@ -21,7 +21,7 @@ internal sealed class StringTable
 
         StringResourceLoader()
         {
-            Stream stream = v.ep(Assembly.GetExecutingAssembly().GetManifestResourceStream(decode(0)));
+            Stream stream = HiddenResourceStream.Prepare(Assembly.GetExecutingAssembly().GetManifestResourceStream(decode(0)));
             long num = stream.Length;
             this.strings = new Dictionary<int, string>();
             using (BinaryReader binaryReader = new BinaryReader(stream))

@@ -4,7 +4,7 @@ using System.IO;
 /// The step StringTable and ResourceArrays run their hidden resource stream through; it hands the
 /// stream on unchanged.
 /// </summary>
-internal static class v
+internal static class HiddenResourceStream
 {
-    public static Stream ep(Stream stream) => stream;
+    public static Stream Prepare(Stream stream) => stream;
 }
