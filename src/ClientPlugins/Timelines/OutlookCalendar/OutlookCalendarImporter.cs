@@ -107,11 +107,11 @@ public static class OutlookCalendarImporter
 			{
 			}
 			string filter = "[Start] <= '" + to.ToString(DateTimeHelper.DateTimeFormatString) + "' AND [End] >= '" + from.ToString(DateTimeHelper.DateTimeFormatString) + "'";
-			using (List<OutlookCalendar>.Enumerator enumerator2 = outlookCalendars.GetEnumerator())
+			using (List<OutlookCalendar>.Enumerator calendarEnumerator = outlookCalendars.GetEnumerator())
 			{
-				while (enumerator2.MoveNext())
+				while (calendarEnumerator.MoveNext())
 				{
-					OutlookCalendar calendar = enumerator2.Current;
+					OutlookCalendar calendar = calendarEnumerator.Current;
 					object calendarFolder;
 					// A calendar without an id means the user's default calendar folder, and its
 					// group then gets a null SourceId.
