@@ -4,7 +4,8 @@ using System.Reflection;
 
 /// <summary>
 /// Reads the hidden resource arrays the same way StringTable reads its hidden strings: a manifest
-/// resource, named through StringTable's key, run through HiddenResourceStream.Prepare and read as 32-bit integers.
+/// resource, named through StringTable's key, run through HiddenResourceStream.Prepare and read as
+/// 32-bit integers.
 /// </summary>
 internal static class ResourceArrays
 {
