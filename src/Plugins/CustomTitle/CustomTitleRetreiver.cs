@@ -283,7 +283,7 @@ namespace Plugins.CustomTitle
             if (strParts.Length > index)
             {
                 var text = strParts[index]?.Trim();
-                if (text != null && !string.IsNullOrEmpty(text))
+                if (!string.IsNullOrEmpty(text))
                     return text;
             }
             return null;
